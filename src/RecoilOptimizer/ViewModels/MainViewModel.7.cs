@@ -1,0 +1,179 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using RecoilOptimizer.Models;
+using RecoilOptimizer.Services;
+using RecoilOptimizer.Core;
+
+namespace RecoilOptimizer.ViewModels;
+
+public partial class MainViewModel : ObservableObject, IDisposable
+{
+    /// <summary>
+    /// Exports a highly structured technical inspection report of hardware telemetry and active application configurations as JSON.
+    /// </summary>
+    public bool GenerateTechnicalReportJson(string filePath)
+    {
+        try
+        {
+            var tweaks = GetAllTweaks().ToList();
+            var appliedCompatibleTweaks = tweaks.Where(t => t.IsApplied && t.IsCompatible).ToList();
+
+            var diagnosticsReport = new
+            {
+                ApplicationName = "Recoil Optimizer",
+                ApplicationVersion = "2.0.0-PRO",
+                ReportTimestampUtc = DateTime.UtcNow.ToString("o"),
+                HardwareConfiguration = new
+                {
+                    Processor = CpuModel,
+                    GraphicsSubsystem = GpuModel,
+                    SystemMemory = DetectedRam,
+                    FormFactor = FormFactorName,
+                    ActivePowerPlan = ActivePowerPlan
+                },
+                OperatingSystemConfiguration = new
+                {
+                    Platform = OperatingSystemName,
+                    WindowsBuildNumber = WindowsBuildNumber,
+                    IsWindows11 = IsWindows11
+                },
+                TelemetryState = new
+                {
+                    BaselineDpcLatencyUs = BaselineDpcLatencyMicroseconds,
+                    CurrentBenchmarkLatencyUs = CurrentBenchmarkLatencyMicroseconds,
+                    LatencyReductionPercentage = LatencyReductionText,
+                    HighestLatencyDriver = HighestLatencyDriver
+                },
+                Statistics = new
+                {
+                    AvailableParameters = tweaks.Count(t => t.IsCompatible),
+                    ActiveOptimizations = appliedCompatibleTweaks.Count,
+                    TotalInventoryCount = tweaks.Count
+                },
+                EnabledTweaks = tweaks.Select(t => new
+                {
+                    Id = t.Id,
+                    Name = t.EnglishName,
+                    Category = t.Category,
+                    RiskLevel = t.RiskLevel,
+                    IsCompatible = t.IsCompatible,
+                    IsApplied = t.IsApplied,
+                    IsEnabled = t.IsEnabled,
+                    SupportedOs = t.SupportedOs.ToString()
+                }).ToList()
+            };
+
+            var options = new JsonSerializerOptions { WriteIndented = true };
+            string jsonString = JsonSerializer.Serialize(diagnosticsReport, options);
+            File.WriteAllText(filePath, jsonString, Encoding.UTF8);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    // ── PLATFORM TELEMETRY */
+    [ObservableProperty]
+    private double _verifiedTimerResolutionMs = 15.6;
+
+    [ObservableProperty]
+    private string _timerResolutionStatusBadge;
+
+    [ObservableProperty]
+    private string _timerJitterRating;
+
+    // ── DNS ENGINE STATE */
+    [ObservableProperty]
+    private bool _isDnsBenchmarking = false;
+
+    [ObservableProperty]
+    private string _fastestDnsName;
+
+    [ObservableProperty]
+    private long _fastestDnsPingMs = 0;
+
+    [ObservableProperty]
+    private string _dnsCurrentStatusText;
+
+    [ObservableProperty]
+    private bool _isFastestDnsApplied = false;
+
+    // ── DPC LATENCY BENCHMARK STATE */
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(LatencyStatusBrush))]
+    private double _currentDpcLatencyMicroseconds = 356.0;
+
+    [ObservableProperty]
+    private double _peakDpcLatencyMicroseconds = 412.0;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(LatencyStatusBrush))]
+    private string _latencyStatus;
+
+    [ObservableProperty]
+    private string _highestLatencyDriver;
+
+    [ObservableProperty]
+    private double _highestDriverLatencyMicroseconds = 54.0;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(BaselineDpcLatencyDisplay))]
+    private double _baselineDpcLatencyMicroseconds = 0.0;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CurrentBenchmarkLatencyDisplay))]
+    private double _currentBenchmarkLatencyMicroseconds = 0.0;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(LatencyReductionDisplay))]
+    private string _latencyReductionText;
+
+    [ObservableProperty]
+    private bool _isDpcBenchmarking = false;
+
+    [ObservableProperty]
+    private string _dpcBenchmarkButtonText;
+
+    [ObservableProperty]
+    private string _dpcMonitorHeadingText;
+
+    [ObservableProperty]
+    private string _dpcMonitorSubtitleText;
+
+    [ObservableProperty]
+    private string _currentLatencyLabelText;
+
+    [ObservableProperty]
+    private string _peakLatencyLabelText;
+
+    [ObservableProperty]
+    private string _driverImpactLabelText;
+
+    [ObservableProperty]
+    private string _benchmarkBeforeAfterTitleText;
+
+    [ObservableProperty]
+    private string _resetPeakButtonText;
+
+    [ObservableProperty]
+    private string _baselineLabelText;
+
+    [ObservableProperty]
+    private string _optimizedLabelText;
+
+    [ObservableProperty]
+    private string _reductionLabelText;
+
+    [ObservableProperty]
+    private int _kernelJitterMicroseconds = 6;
+}

@@ -1,0 +1,9 @@
+namespace RecoilOptimizer.ViewModels
+{
+    public enum ScanStatusState
+    {
+        Pending,
+        Scanning,
+        Completed
+    }
+}
