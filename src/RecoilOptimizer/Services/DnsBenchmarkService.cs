@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Diagnostics;
+using RecoilOptimizer.Models;
 using RecoilOptimizer.Services.Abstract;
 
 namespace RecoilOptimizer.Services
@@ -12,10 +13,12 @@ namespace RecoilOptimizer.Services
     public sealed class DnsBenchmarkService : IDnsBenchmarkService
     {
         private readonly IProcessRunner _processRunner;
+        private readonly (string Name, string Ip, string SecIp)[] _providers;
 
-        public DnsBenchmarkService(IProcessRunner? processRunner = null)
+        public DnsBenchmarkService(IProcessRunner? processRunner = null, (string Name, string Ip, string SecIp)[]? providers = null)
         {
             _processRunner = processRunner ?? new SystemProcessRunner();
+            _providers = providers ?? Providers;
         }
 
         private static readonly (string Name, string Ip, string SecIp)[] Providers =
@@ -29,7 +32,7 @@ namespace RecoilOptimizer.Services
         {
             var results = new List<DnsProviderResult>();
 
-            foreach (var p in Providers)
+            foreach (var p in _providers)
             {
                 long latency = await MeasurePingAsync(p.Ip).ConfigureAwait(false);
                 results.Add(new DnsProviderResult(p.Name, p.Ip, p.SecIp, latency >= 0 ? latency : 999, latency >= 0));

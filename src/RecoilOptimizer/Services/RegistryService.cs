@@ -98,7 +98,7 @@ public class RegistryService : IRegistryService
     /// <summary>
     /// Escribe un valor y lanza excepcion si falla.
     /// </summary>
-    public void WriteValueStrict(RegistryHive hive, string subKeyPath, string valueName, object value, RegistryValueKind kind)
+    public void WriteValueStrict(RegistryHive hive, string subKeyPath, string valueName, object value, RegistryValueKind kind = RegistryValueKind.DWord)
     {
         try
         {

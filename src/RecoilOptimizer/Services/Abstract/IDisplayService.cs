@@ -19,3 +19,14 @@ public record DisplayInfo(
     int MaxRefreshRate,
     bool IsUnderclocked
 );
+
+/// <summary>
+/// Información del monitor principal y sincronización de su frecuencia de refresco.
+/// </summary>
+public interface IDisplayGuardianService
+{
+    DisplayInfo GetPrimaryDisplayInfo();
+    IReadOnlyList<int> GetSupportedRefreshRates(string? deviceName = null);
+    bool ApplyRefreshRate(int targetHz, string? deviceName = null);
+    bool SyncMaximumRefreshRate(out int appliedHz, string? deviceName = null);
+}

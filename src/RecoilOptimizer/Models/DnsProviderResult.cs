@@ -3,12 +3,21 @@ namespace RecoilOptimizer.Models
     /// <summary>
     /// Represents an evaluated DNS provider test result.
     /// </summary>
-    public class DnsResult
+    public class DnsProviderResult
     {
+        public DnsProviderResult(string providerName, string primaryIp, string secondaryIp, long latencyMs, bool isValid)
+        {
+            ProviderName = providerName;
+            PrimaryIp = primaryIp;
+            SecondaryIp = secondaryIp;
+            LatencyMs = latencyMs;
+            IsValid = isValid;
+        }
+
         /// <summary>
         /// Whether this DNS server is available and responding.
         /// </summary>
-        public bool IsValid => AverageLatencyMs >= 0;
+        public bool IsValid { get; }
 
         /// <summary>
         /// The rank among the tested providers.
@@ -33,6 +42,6 @@ namespace RecoilOptimizer.Models
         /// <summary>
         /// Average latency in milliseconds, or -1 if unreachable.
         /// </summary>
-        public long AverageLatencyMs { get; set; } = -1;
+        public long LatencyMs { get; set; } = -1;
     }
 }
