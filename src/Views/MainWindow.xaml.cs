@@ -12,6 +12,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using RecoilOptimizer.Views;
+using RecoilOptimizer.Views.Dialogs;
 using RecoilOptimizer.ViewModels;
 
 namespace RecoilOptimizer.Views
