@@ -1,0 +1,17 @@
+using System;
+
+namespace RecoilOptimizer.Security;
+
+/// <summary>
+/// Protected storage of sensitive payloads.
+/// </summary>
+public interface IPayloadVault
+{
+}
+
+public sealed class PayloadVault : IPayloadVault
+{
+    public PayloadVault(Action<string>? logger)
+    {
+    }
+}
