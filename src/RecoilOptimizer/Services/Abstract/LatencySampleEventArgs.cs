@@ -1,0 +1,27 @@
+using System;
+
+namespace RecoilOptimizer.Services.Abstract;
+
+/// <summary>
+/// Una muestra del monitor de latencia DPC/temporizador (valores en microsegundos).
+/// </summary>
+public sealed class LatencySampleEventArgs : EventArgs
+{
+    public LatencySampleEventArgs(double currentDpcLatencyMicroseconds, double peakDpcLatencyMicroseconds, string latencyStatus,
+        string highestLatencyDriver, double highestDriverLatencyMicroseconds, DateTime timestamp)
+    {
+        CurrentDpcLatencyMicroseconds = currentDpcLatencyMicroseconds;
+        PeakDpcLatencyMicroseconds = peakDpcLatencyMicroseconds;
+        LatencyStatus = latencyStatus;
+        HighestLatencyDriver = highestLatencyDriver;
+        HighestDriverLatencyMicroseconds = highestDriverLatencyMicroseconds;
+        Timestamp = timestamp;
+    }
+
+    public double CurrentDpcLatencyMicroseconds { get; }
+    public double PeakDpcLatencyMicroseconds { get; }
+    public string LatencyStatus { get; }
+    public string HighestLatencyDriver { get; }
+    public double HighestDriverLatencyMicroseconds { get; }
+    public DateTime Timestamp { get; }
+}
