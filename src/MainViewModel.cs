@@ -4,18 +4,12 @@ using System.Windows;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RecoilOptimizer.EventPipe;
-using RecoilOptimizer.Interop;
 
 namespace RecoilOptimizer.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-    [ObservableProperty]
-    private string _kernelJitterStatus = "Checking...";
 
-    [ObservableProperty]
-    private string _dpcSparklinePoints = string.Empty;
 
     [ObservableProperty]
     private bool _isScanningBloatware;
@@ -23,11 +17,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isUninstallingBloatware;
 
-    [ObservableProperty]
-    private string _bloatwareStatusMessage = "Ready to audit system bloatware.";
 
-    [ObservableProperty]
-    private string _bloatwareSearchText = string.Empty;
 
     [ObservableProperty]
     private int _detectedBloatwareCount;
@@ -35,11 +25,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private int _selectedBloatwareCount;
 
-    [ObservableProperty]
-    private string _activePowerPlan = "Loading...";
 
-    [ObservableProperty]
-    private string _statusMessage = "Scan system to begin optimization.";
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ApplySelectedCommand))]
@@ -60,8 +46,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private int _totalCompatibleCount;
 
-    [ObservableProperty]
-    private string _appliedBadgeTooltip = "0/0 applied";
 
     [ObservableProperty]
     private int _selectedTabIndex;
@@ -75,8 +59,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _showSuccessBanner;
 
-    [ObservableProperty]
-    private string _successBannerText = string.Empty;
 
     [ObservableProperty]
     private bool _showLogs;
@@ -93,17 +75,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private int _optimizationScore;
 
-    [ObservableProperty]
-    private string _optimizationScoreText = "0 / 100%";
 
-    [ObservableProperty]
-    private string _optimizationStatusBadge = "WARNING";
 
-    [ObservableProperty]
-    private string _optimizationStatusColor = WinUiVariableThemeColors.Warning;
 
-    [ObservableProperty]
-    private string _optimizationBottlenecksText = "None";
 
     [ObservableProperty]
     private bool _isCyberThemeEnabled;
@@ -111,12 +85,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private bool _isGraphiteThemeEnabled;
 
-    [ObservableProperty]
-    private string _currentThemeName = "Dark (Default)";
 
-    [ObservableProperty]
-    private string _multiAgentBusStatus = "OFFLINE";
 
-    [ObservableProperty]
-    private double _liveCpuPercent;
 }

@@ -21,55 +21,23 @@ namespace RecoilOptimizer.ViewModels;
 public partial class MainViewModel : ObservableObject, IDisposable
 {
     // Standard Presets
-    [ObservableProperty]
-    private string _presetOfficeBadge = "Efficiency Preset";
 
-    [ObservableProperty]
-    private string _presetOfficeDesc = "Lowers background load to prevent overheating. Ideal for extended battery life and low fan noise during office tasks.";
 
-    [ObservableProperty]
-    private string _presetBalancedTitle = "Balanced Mode";
 
-    [ObservableProperty]
-    private string _presetBalancedBadge = "Recommended";
 
-    [ObservableProperty]
-    private string _presetBalancedDesc = "Execute all standard 19 core performance optimizations. Delivers the perfect balance of maximum search speed and zero runtime instability.";
 
-    [ObservableProperty]
-    private string _presetGamingTitle = "Ultra Gaming Mode";
 
-    [ObservableProperty]
-    private string _presetGamingBadge = "Low Latency";
 
-    [ObservableProperty]
-    private string _presetGamingDesc = "Deploy maximum low-latency runtime profile. Ideal for real-time workloads, competitive gaming, and rapid media encoding.";
 
-    [ObservableProperty]
-    private string _presetLoadButtonText = "Apply Preset";
 
     // Tweaks Counters
-    [ObservableProperty]
-    private int _tab0TweaksCount;
 
-    [ObservableProperty]
-    private int _tab1TweaksCount;
 
-    [ObservableProperty]
-    private int _ramTweaksCount;
 
-    [ObservableProperty]
-    private int _gamingTweaksCount;
 
-    [ObservableProperty]
-    private int _energyTweaksCount;
 
-    [ObservableProperty]
-    private int _shellTweaksCount;
 
     // ---- Search Query ----
-    [ObservableProperty]
-    private string _searchQuery = string.Empty;
 
     /// <summary>
     /// Partial method triggered when SearchQuery changes.

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RecoilOptimizer.Models;
 using RecoilOptimizer.Services;
-using RecoilOptimizer.Localization;
 
 namespace RecoilOptimizer.ViewModels;
 

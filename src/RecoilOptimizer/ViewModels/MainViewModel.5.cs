@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RecoilOptimizer.Helpers;
 using RecoilOptimizer.Models;
 using RecoilOptimizer.Services;
 using RecoilOptimizer.Services.Abstract;

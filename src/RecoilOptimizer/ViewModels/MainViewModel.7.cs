@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RecoilOptimizer.Models;
 using RecoilOptimizer.Services;
-using RecoilOptimizer.Core;
 
 namespace RecoilOptimizer.ViewModels;
 
@@ -83,48 +82,24 @@ public partial class MainViewModel : ObservableObject, IDisposable
     }
 
     // ── PLATFORM TELEMETRY */
-    [ObservableProperty]
-    private double _verifiedTimerResolutionMs = 15.6;
 
-    [ObservableProperty]
-    private string _timerResolutionStatusBadge;
 
-    [ObservableProperty]
-    private string _timerJitterRating;
 
     // ── DNS ENGINE STATE */
     [ObservableProperty]
     private bool _isDnsBenchmarking = false;
 
-    [ObservableProperty]
-    private string _fastestDnsName;
 
-    [ObservableProperty]
-    private long _fastestDnsPingMs = 0;
 
-    [ObservableProperty]
-    private string _dnsCurrentStatusText;
 
     [ObservableProperty]
     private bool _isFastestDnsApplied = false;
 
     // ── DPC LATENCY BENCHMARK STATE */
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(LatencyStatusBrush))]
-    private double _currentDpcLatencyMicroseconds = 356.0;
 
-    [ObservableProperty]
-    private double _peakDpcLatencyMicroseconds = 412.0;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(LatencyStatusBrush))]
-    private string _latencyStatus;
 
-    [ObservableProperty]
-    private string _highestLatencyDriver;
 
-    [ObservableProperty]
-    private double _highestDriverLatencyMicroseconds = 54.0;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(BaselineDpcLatencyDisplay))]
@@ -134,46 +109,19 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(CurrentBenchmarkLatencyDisplay))]
     private double _currentBenchmarkLatencyMicroseconds = 0.0;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(LatencyReductionDisplay))]
-    private string _latencyReductionText;
 
     [ObservableProperty]
     private bool _isDpcBenchmarking = false;
 
-    [ObservableProperty]
-    private string _dpcBenchmarkButtonText;
 
-    [ObservableProperty]
-    private string _dpcMonitorHeadingText;
 
-    [ObservableProperty]
-    private string _dpcMonitorSubtitleText;
 
-    [ObservableProperty]
-    private string _currentLatencyLabelText;
 
-    [ObservableProperty]
-    private string _peakLatencyLabelText;
 
-    [ObservableProperty]
-    private string _driverImpactLabelText;
 
-    [ObservableProperty]
-    private string _benchmarkBeforeAfterTitleText;
 
-    [ObservableProperty]
-    private string _resetPeakButtonText;
 
-    [ObservableProperty]
-    private string _baselineLabelText;
 
-    [ObservableProperty]
-    private string _optimizedLabelText;
 
-    [ObservableProperty]
-    private string _reductionLabelText;
 
-    [ObservableProperty]
-    private int _kernelJitterMicroseconds = 6;
 }

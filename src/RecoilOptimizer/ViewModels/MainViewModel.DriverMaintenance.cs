@@ -23,16 +23,10 @@ namespace RecoilOptimizer.ViewModels
         [ObservableProperty]
         private int _availableUpdatesCount;
 
-        [ObservableProperty]
-        private string _driverScanStatusText = "Ready to scan for missing drivers...";
 
         [ObservableProperty]
         private bool _isDriverScanning;
 
-        [ObservableProperty]
-        private string _driverSearchText = string.Empty;
 
-        [ObservableProperty]
-        private string _selectedDriverCategory = string.Empty;
     }
 }

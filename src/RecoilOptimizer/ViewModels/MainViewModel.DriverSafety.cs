@@ -1,6 +1,5 @@
 using System.Windows;
 using RecoilOptimizer.Services;
-using RecoilOptimizer.Utilities;
 
 namespace RecoilOptimizer.ViewModels
 {

@@ -12,13 +12,9 @@ namespace RecoilOptimizer.ViewModels
         [ObservableProperty]
         private double _driverDownloadPercentage;
 
-        [ObservableProperty]
-        private string _driverDownloadSpeed = "0.0 MB/s";
 
         [ObservableProperty]
         private bool _isDriverDownloading;
 
-        [ObservableProperty]
-        private string _driverDownloadDetails = string.Empty;
     }
 }

@@ -10,19 +10,9 @@ namespace RecoilOptimizer.ViewModels
         [ObservableProperty]
         private bool _isLaptop;
 
-        [ObservableProperty]
-        private string _chassisType = "Desktop PC Mothership";
 
-        [ObservableProperty]
-        private string _formFactorBadge = "🖥️ DESKTOP PC";
 
-        [ObservableProperty]
-        private string _formFactorName = "Desktop";
 
-        [ObservableProperty]
-        private int _displayRefreshRateHz = 60;
 
-        [ObservableProperty]
-        private string _storageDriveType = "Unknown";
     }
 }

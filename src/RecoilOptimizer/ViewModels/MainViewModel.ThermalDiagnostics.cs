@@ -8,16 +8,10 @@ namespace RecoilOptimizer.ViewModels
 {
     public partial class MainViewModel
     {
-        [ObservableProperty]
-        private double _cpuTemperatureCelsius;
 
         [ObservableProperty]
         private bool _isThermalThrottling;
 
-        [ObservableProperty]
-        private string _thermalStatusBadge = "⚡ NORMAL";
 
-        [ObservableProperty]
-        private string _thermalStatusColor = "#FF10FFF7";
     }
 }

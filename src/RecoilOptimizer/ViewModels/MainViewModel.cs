@@ -25,8 +25,7 @@ namespace RecoilOptimizer.ViewModels
     public partial class MainViewModel : ObservableObject, IDisposable
     {
         // ── Advanced Diagnostics & Agent Services Commands ───────────────
-        [RelayCommand]
-        public async Task VerifyKernelLatencyAsync()
+        public async Task VerifyKernelLatencyLogicAsync()
         {
             if (IsDpcBenchmarking) return;
             IsDpcBenchmarking = true;
@@ -68,8 +67,7 @@ namespace RecoilOptimizer.ViewModels
             }
         }
 
-        [RelayCommand]
-        public async Task RunDnsBenchmarkAsync()
+        public async Task RunDnsBenchmarkLogicAsync()
         {
             if (IsDnsBenchmarking) return;
             IsDnsBenchmarking = true;
@@ -112,8 +110,7 @@ namespace RecoilOptimizer.ViewModels
             }
         }
 
-        [RelayCommand]
-        public async Task ApplyFastestDnsAsync()
+        public async Task ApplyFastestDnsLogicAsync()
         {
             bool isEs = CurrentLanguage == "ES";
             AddLog(isEs ? $"[Gaming DNS] Aplicando {FastestDnsName} al adaptador de red activo..." : $"[Gaming DNS] Applying {FastestDnsName} to active network adapter...");
@@ -141,8 +138,7 @@ namespace RecoilOptimizer.ViewModels
             }
         }
 
-        [RelayCommand]
-        public async Task RevertDnsAsync()
+        public async Task RevertDnsLogicAsync()
         {
             bool isEs = CurrentLanguage == "ES";
             AddLog(isEs ? "[Gaming DNS] Restaurando configuración DNS a automático (DHCP)..." : "[Gaming DNS] Restoring DNS to automatic (DHCP)...");
@@ -167,8 +163,7 @@ namespace RecoilOptimizer.ViewModels
         }
 
         // ── Bloatware Manager Commands ───────────────────────────────────
-        [RelayCommand]
-        public async Task ScanBloatwareAppsAsync()
+        public async Task ScanBloatwareAppsLogicAsync()
         {
             if (IsScanningBloatware || IsUninstallingBloatware) return;
             IsScanningBloatware = true;
@@ -206,8 +201,7 @@ namespace RecoilOptimizer.ViewModels
             }
         }
 
-        [RelayCommand]
-        public void SelectSafeBloatwareApps()
+        public void SelectSafeBloatwareAppsLogic()
         {
             foreach (var app in DetectedBloatwareApps)
             {
@@ -229,8 +223,7 @@ namespace RecoilOptimizer.ViewModels
             UpdateSelectedBloatwareCount();
         }
 
-        [RelayCommand]
-        public void DeselectAllBloatwareApps()
+        public void DeselectAllBloatwareAppsLogic()
         {
             foreach (var app in DetectedBloatwareApps)
             {
@@ -239,15 +232,19 @@ namespace RecoilOptimizer.ViewModels
             UpdateSelectedBloatwareCount();
         }
 
-        [RelayCommand]
-        public async Task UninstallSelectedBloatwareAsync()
+        public async Task UninstallSelectedBloatwareLogicAsync()
         {
             if (IsUninstallingBloatware || IsScanningBloatware) return;
 
             var selected = DetectedBloatwareApps.Where(a => a.IsSelected && a.IsInstalled && !a.IsProtected).ToList();
-            if (selected.Count == 0) return;
-
             bool isEs = CurrentLanguage == "ES";
+            if (selected.Count == 0)
+            {
+                BloatwareStatusMessage = isEs ? "No hay aplicaciones seleccionadas para remover." : "No applications selected for removal.";
+                AddLog($"[Bloatware Remove] {BloatwareStatusMessage}");
+                return;
+            }
+
             IsUninstallingBloatware = true;
             BloatwareStatusMessage = isEs ? $"Desinstalando {selected.Count} aplicaciones seleccionadas..." : $"Uninstalling {selected.Count} selected applications...";
 
@@ -267,6 +264,9 @@ namespace RecoilOptimizer.ViewModels
                     ? $"Desinstalación finalizada: {successCount} eliminadas, {failureCount} errores." 
                     : $"Uninstall complete: {successCount} removed, {failureCount} errors.";
                 AddLog("[Bloatware] " + BloatwareStatusMessage);
+
+                // Re-escanear para actualizar la lista de aplicaciones restantes
+                await ExecuteBloatwareScanAsync();
             }
             catch (Exception ex)
             {
@@ -279,8 +279,7 @@ namespace RecoilOptimizer.ViewModels
             }
         }
 
-        [RelayCommand]
-        public async Task UninstallSingleBloatwareAsync(BloatwareAppItem app)
+        public async Task UninstallSingleBloatwareLogicAsync(BloatwareAppItem? app)
         {
             if (app == null || app.IsProtected || !app.IsInstalled || IsUninstallingBloatware || IsScanningBloatware) return;
 
@@ -335,22 +334,22 @@ namespace RecoilOptimizer.ViewModels
                 {
                     app.IsVisible = (app.Name?.Contains(f, StringComparison.OrdinalIgnoreCase) ?? false) ||
                                     (app.PackageName?.Contains(f, StringComparison.OrdinalIgnoreCase) ?? false) ||
+                                    (app.Publisher?.Contains(f, StringComparison.OrdinalIgnoreCase) ?? false) ||
                                     (app.Category?.Contains(f, StringComparison.OrdinalIgnoreCase) ?? false);
                 }
             }
+            UpdateVisibleBloatwareCount();
         }
 
         private bool CanExecuteAction => !IsBusy;
 
         // ── Multi-Theme Commands ──────────────────────────────────────────
-        [RelayCommand]
-        public void ToggleTheme()
+        public void ToggleThemeLogic()
         {
             IsCyberThemeEnabled = !IsCyberThemeEnabled;
         }
 
-        [RelayCommand]
-        public void SelectTheme(string themeName)
+        public void SelectThemeLogic(string? themeName)
         {
             if (string.Equals(themeName, "Graphite", StringComparison.OrdinalIgnoreCase))
             {
@@ -421,8 +420,7 @@ namespace RecoilOptimizer.ViewModels
             catch (Exception) { }
         }
 
-        [RelayCommand]
-        public void CycleTheme()
+        public void CycleThemeLogic()
         {
             if (CurrentThemeName == "Studio Dark")
             {
