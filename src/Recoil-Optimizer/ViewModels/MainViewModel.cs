@@ -58,7 +58,7 @@ namespace RecoilOptimizer.ViewModels
                 {
                     await Task.Run(async () =>
                     {
-                        await ApplyProfileInternalAsync(false);
+                        await ApplyOptimizationsAsync(false);
                     });
 
                     if (!IsHeadless)
@@ -135,7 +135,7 @@ namespace RecoilOptimizer.ViewModels
             {
                 await Task.Run(async () =>
                 {
-                    await ApplyProfileInternalAsync(true);
+                    await RevertAsync();
                 });
                 AddLog(isEs ? "[DONE] Operación completada con éxito." : "[DONE] Operation completed successfully.");
                 UpdateTotalCount();

@@ -30,7 +30,7 @@ public partial class MainViewModel : ObservableObject
 
     public async Task ApplyOptimizationsAsync(bool highIntensity)
     {
-        bool isEs = _currentLanguage == "ES";
+        bool isEs = CurrentLanguage == "ES";
         var all = GetAllTweaks();
         var toApply = all.Where(x => x.IsEnabled && x.IsCompatible && !x.IsApplied).ToList();
 
@@ -145,7 +145,7 @@ public partial class MainViewModel : ObservableObject
 
     public async Task RevertAsync()
     {
-        bool isEs = _currentLanguage == "ES";
+        bool isEs = CurrentLanguage == "ES";
         var all = GetAllTweaks();
         var toRevert = all.Where(x => !x.IsEnabled && x.IsApplied).ToList();
 

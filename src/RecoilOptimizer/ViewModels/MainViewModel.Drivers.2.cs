@@ -16,10 +16,10 @@ public partial class MainViewModel : ObservableObject
 {
     public void FilterDriversList()
     {
-        string cat = SelectedDriverFilterCategory ?? (_currentLanguage == "NEUTRAL" ? "All" : "Todos");
+        string cat = SelectedDriverCategory ?? (CurrentLanguage == "NEUTRAL" ? "All" : "Todos");
         string query = DriverSearchText?.ToLowerInvariant() ?? "";
 
-        var filtered = DeviceDriversList.Where(d =>
+        var filtered = _allDriverDevices.Where(d =>
         {
             if (cat.Equals("Disabled", System.StringComparison.OrdinalIgnoreCase) || cat.Equals("Desactivados", System.StringComparison.OrdinalIgnoreCase))
             {
@@ -66,8 +66,8 @@ public partial class MainViewModel : ObservableObject
 
         DispatchIfNecessary(() =>
         {
-            FilteredDriversList.Clear();
-            foreach (var d in filtered) FilteredDriversList.Add(d);
+            DriverItems.Clear();
+            foreach (var d in filtered) DriverItems.Add(d);
         });
     }
 
@@ -76,7 +76,7 @@ public partial class MainViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(path)) path = Path.Combine(BackupStorageHelper.GetBackupsDirectory(), "RecoilOptimizer_Drivers_Report.json");
         try
         {
-            var report = DeviceDriversList.Select(d => new
+            var report = _allDriverDevices.Select(d => new
             {
                 d.DeviceName,
                 d.HardwareId,
