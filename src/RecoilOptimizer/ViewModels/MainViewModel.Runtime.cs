@@ -551,9 +551,7 @@ public partial class MainViewModel
         _latencyDiagnosticService.Dispose();
         _thermalSentinelService.Stop();
         _thermalSentinelService.Dispose();
-        (WatchdogAgent as IDisposable)?.Dispose();
-        (AntiAnalysisSentinel as IDisposable)?.Dispose();
-        (ApiIntegrityGuard as IDisposable)?.Dispose();
+        ApiIntegrityGuard.Dispose();
         GC.SuppressFinalize(this);
     }
 }
