@@ -75,7 +75,7 @@ namespace RecoilOptimizer.Services
                 if (svc == "vgapnp" || svc == "basicdisplay" || svc == "nvlddmkm" || svc == "amdkmdag" || svc == "amdwddmg" || svc == "vboxwddm" || svc == "igfx" || svc == "vboxvideo") return "Display";
                 if (svc == "e1g60" || svc == "e1dexpress" || svc == "rt640x64" || svc == "rtl8167" || svc == "ndis" || svc == "tcpip") return "Net";
                 if (svc == "hdaudbus" || svc == "intcazaudaddservice" || svc == "stac97" || svc == "usbaudio") return "MEDIA";
-                if (svc == "iaLPSS2_I2C" || svc == "pciide" || svc == "msahci" || svc == "intelide" || svc == "storahci" || svc == "stornvme" || svc == "disk") return "HDC";
+                if (svc == "ialpss2_i2c" || svc == "pciide" || svc == "msahci" || svc == "intelide" || svc == "storahci" || svc == "stornvme" || svc == "disk") return "HDC";
                 if (svc == "usbehci" || svc == "usbohci" || svc == "usbuhci" || svc == "usbxhci" || svc == "usbhub" || svc == "usbhub3") return "USB";
                 if (svc == "intelppm" || svc == "amdppm" || svc == "processr") return "Processor";
             }

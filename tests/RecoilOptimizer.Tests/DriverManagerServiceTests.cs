@@ -1,0 +1,25 @@
+using RecoilOptimizer.Services;
+using RecoilOptimizer.Services.Abstract;
+
+namespace RecoilOptimizer.Tests;
+
+public class DriverManagerServiceTests
+{
+    [Fact]
+    public async Task SentinelTask_IsCreatedMonthlyAsSystem_AndDeleted_SucceedingOnlyOnExitCodeZero()
+    {
+        int exitCode = 0;
+        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(exitCode, string.Empty, string.Empty, false));
+        var service = new DriverManagerService(runner);
+
+        Assert.True(await service.EnableDriverSentinelTaskAsync(true));
+        exitCode = 1;
+        Assert.False(await service.EnableDriverSentinelTaskAsync(false));
+
+        Assert.Equal(2, runner.Calls.Count);
+        Assert.StartsWith("schtasks.exe /create /tn \"RecoilOptimizer_WHQLSentinel\"", runner.Calls[0]);
+        Assert.Contains("Win32_PnPSignedDriver", runner.Calls[0]);
+        Assert.EndsWith("/sc monthly /ru \"SYSTEM\" /f", runner.Calls[0]);
+        Assert.Equal("schtasks.exe /delete /tn \"RecoilOptimizer_WHQLSentinel\" /f", runner.Calls[1]);
+    }
+}
