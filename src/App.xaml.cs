@@ -17,7 +17,6 @@ namespace RecoilOptimizer
             // Modo tester por consola (--tester, --tester-matrix, --tester-profile=<clave>): sin ventana
             if (e.Args.Any(a => a.StartsWith("--tester", StringComparison.OrdinalIgnoreCase)))
             {
-                ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 int exitCode = await RecoilSystemTester.RunCliAsync(e.Args);
                 Shutdown(exitCode);
                 return;
