@@ -613,8 +613,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 bool isCompatibleRam = false;
                 string profileRamTag = tweak.EnglishName.Split(' ')[0]; // e.g., "2GB"
 
-                if (tweak.EnglishName.Contains("2GB") && systemRamGb <= 3.0) isCompatibleRam = true;
-                else if (tweak.EnglishName.Contains("4GB") && systemRamGb > 3.0 && systemRamGb <= 6.0) isCompatibleRam = true;
+                if (profileRamTag == "2GB" && systemRamGb <= 3.0) isCompatibleRam = true;
+                else if (profileRamTag == "4GB" && systemRamGb > 3.0 && systemRamGb <= 6.0) isCompatibleRam = true;
                 else if (tweak.EnglishName.Contains("8GB") && systemRamGb > 6.0 && systemRamGb <= 12.0) isCompatibleRam = true;
                 else if (tweak.EnglishName.Contains("16GB") && systemRamGb > 12.0 && systemRamGb <= 24.0) isCompatibleRam = true;
                 else if (tweak.EnglishName.Contains("32GB") && systemRamGb > 24.0 && systemRamGb <= 48.0) isCompatibleRam = true;
