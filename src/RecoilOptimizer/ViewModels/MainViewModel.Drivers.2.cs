@@ -71,6 +71,7 @@ public partial class MainViewModel : ObservableObject
         });
     }
 
+    [RelayCommand]
     public async Task ExportDriversReportAsync(string path)
     {
         if (string.IsNullOrWhiteSpace(path)) path = Path.Combine(BackupStorageHelper.GetBackupsDirectory(), "RecoilOptimizer_Drivers_Report.json");
