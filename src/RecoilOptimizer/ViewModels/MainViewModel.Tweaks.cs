@@ -170,7 +170,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             apply: () => _processRunner.Run("netsh.exe", "int udp set global uro=disabled", 15000).ExitCode == 0,
             revert: () => _processRunner.Run("netsh.exe", "int udp set global uro=enabled", 15000).ExitCode == 0,
             check: () => _processRunner.Run("netsh.exe", "int udp show global", 15000).StandardOutput
-                .Split('\n').FirstOrDefault(l => l.Contains("URO", StringComparison.Ordinal)) is string line
+                .Split('\n').FirstOrDefault(l => l.Contains("Receive Offload State", StringComparison.OrdinalIgnoreCase)) is string line
                 && (line.Contains("disabled", StringComparison.OrdinalIgnoreCase) || line.Contains("deshabilitad", StringComparison.OrdinalIgnoreCase))));
 
         GamingTweaks.Add(WithId("gaming.disable-vbs-hvci", CreateRegTweak(
@@ -588,7 +588,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             "dmwappushservice",
             "Enrutamiento de Mensajes WAP Push (dmwappushservice)",
             "Detiene y desactiva el servicio de enrutamiento WAP push que alimenta la telemetría del dispositivo a DiagTrack.",
-            "Windows 10/11", supportedOs: SupportedOsFlags.Windows10_Plus)));
+            "Windows 10/11")));
 
         SystemServicesTweaks.Add(WithId("services.wersvc", CreateServiceTweak(
             "Windows Error Reporting Service (WerSvc)",
@@ -603,7 +603,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             "MapsBroker",
             "Administrador de Mapas Descargados (MapsBroker)",
             "Detiene y desactiva el servicio de mapas sin conexión, que se activa para buscar actualizaciones de mapas.",
-            "Windows 10/11", supportedOs: SupportedOsFlags.Windows10_Plus)));
+            "Windows 10/11")));
 
         SystemServicesTweaks.Add(WithId("services.retaildemo", CreateServiceTweak(
             "Retail Demo Service (RetailDemo)",
@@ -611,7 +611,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             "RetailDemo",
             "Servicio de Demostración Comercial (RetailDemo)",
             "Detiene y desactiva el servicio de demostración para tiendas, sin utilidad en un PC personal.",
-            "Windows 10/11", supportedOs: SupportedOsFlags.Windows10_Plus)));
+            "Windows 10/11")));
 
         // ---------- LIMPIEZA & MANTENIMIENTO ----------
         CleanupTweaks.Add(CreateActionTweak("cleanup.disable-hibernation",
