@@ -1,3 +1,4 @@
+using RecoilOptimizer.Models;
 using RecoilOptimizer.Services;
 using RecoilOptimizer.Services.Abstract;
 
@@ -21,5 +22,19 @@ public class DriverManagerServiceTests
         Assert.Contains("Win32_PnPSignedDriver", runner.Calls[0]);
         Assert.EndsWith("/sc monthly /ru \"SYSTEM\" /f", runner.Calls[0]);
         Assert.Equal("schtasks.exe /delete /tn \"RecoilOptimizer_WHQLSentinel\" /f", runner.Calls[1]);
+    }
+
+    [Fact]
+    public async Task EnableDriver_WhenPnputilAndEnablePnpDeviceBothFail_ReturnsFalseAndLeavesDeviceDisabled()
+    {
+        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(1, "Failed to enable device.", string.Empty, false));
+        var device = new DriverDeviceItem { DeviceName = "Wi-Fi", HardwareId = @"PCI\VEN_8086&DEV_2723", IsDisabled = true };
+
+        Assert.False(await new DriverManagerService(runner).EnableDriverAsync(device));
+
+        Assert.True(device.IsDisabled);
+        Assert.Equal(2, runner.Calls.Count);
+        Assert.StartsWith("pnputil.exe /enable-device", runner.Calls[0]);
+        Assert.Contains("Enable-PnpDevice", runner.Calls[1]);
     }
 }

@@ -136,6 +136,8 @@ public sealed class LatencyDiagnosticService : ILatencyDiagnosticService
         try
         {
             timer = CreateWaitableTimerExW(IntPtr.Zero, null, CreateWaitableTimerHighResolution, TimerAllAccess);
+            // Windows 7/8 y Windows 10 anterior a 1803 rechazan el flag de alta resolución: temporizador estándar
+            if (timer == IntPtr.Zero) timer = CreateWaitableTimerExW(IntPtr.Zero, null, 0, TimerAllAccess);
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {

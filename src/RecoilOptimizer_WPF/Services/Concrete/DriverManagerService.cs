@@ -1509,6 +1509,7 @@ namespace RecoilOptimizer.Services
                 }
 
                 TriggerNativePnpRescan();
+                if (!success) return false;
                 device.IsDisabled = false;
                 device.CanEnable = false;
                 device.Status = "Reactivado";
