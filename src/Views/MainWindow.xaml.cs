@@ -175,7 +175,6 @@ namespace RecoilOptimizer.Views
 
             if (DataContext is MainViewModel vm)
             {
-                vm.SetLanguage("ES");
                 vm.IsCyberThemeEnabled = true; // Neon/Cyber theme is the permanent identity of the app
                 vm.LoadUserPreferences(); // load user settings/presets
 

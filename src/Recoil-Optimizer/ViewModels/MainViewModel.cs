@@ -164,14 +164,14 @@ namespace RecoilOptimizer.ViewModels
             StatusMessage = "Restoring latest registry snapshot...";
             AddLog("[INFO] Ejecutando rollback de 1-clic al snapshot anterior...");
 
+            bool success = false;
             try
             {
-                var success = await Task.Run(() => RollbackGuardian.RestoreLatestSnapshot());
+                success = await Task.Run(() => RollbackGuardian.RestoreLatestSnapshot());
                 if (success)
                 {
                     AddLog("[OK] Snapshot restaurado exitosamente.");
                     StatusMessage = "Rollback completed successfully.";
-                    await RefreshStatesAsync();
                 }
                 else
                 {
@@ -183,6 +183,9 @@ namespace RecoilOptimizer.ViewModels
             {
                 IsBusy = false;
             }
+
+            // The state scan only runs once IsBusy is released
+            if (success) await RefreshStatesAsync();
         }
 
         [RelayCommand(CanExecute = nameof(CanExecuteAction))]

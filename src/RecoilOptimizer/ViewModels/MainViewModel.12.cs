@@ -121,7 +121,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     // ==========================================
     partial void OnDriverSearchTextChanged(string value)
     {
-        ApplyDriverFilter();
+        FilterDriversList();
     }
 
     partial void OnIsLaptopChanged(bool value)
@@ -229,7 +229,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task ScanBloatwareAppsAsync()
     {
-        await ScanBloatwareAppsLogicAsync();
+        await ExecuteBloatwareScanAsync();
     }
 
     [RelayCommand]
@@ -274,24 +274,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void OpenBackupsFolder()
     {
-        var backupFolder = System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "RecoilOptimizer",
-            "Backups");
-
-        if (!System.IO.Directory.Exists(backupFolder))
-        {
-            try { System.IO.Directory.CreateDirectory(backupFolder); } catch { }
-        }
-
-        try
-        {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-            {
-                FileName = backupFolder,
-                UseShellExecute = true
-            });
-        }
-        catch { }
+        BackupStorageHelper.OpenFolderInExplorer(BackupStorageHelper.GetBackupsDirectory());
     }
 }

@@ -32,7 +32,9 @@ public partial class MainViewModel : ObservableObject
     {
         bool isEs = CurrentLanguage == "ES";
         var all = GetAllTweaks();
-        var toApply = all.Where(x => x.IsEnabled && x.IsCompatible && !x.IsApplied).ToList();
+        // Plan-switching tweaks go first so the CPU powercfg values land on the plan that stays active.
+        var toApply = all.Where(x => x.IsEnabled && x.IsCompatible && !x.IsApplied)
+            .OrderBy(x => x.Id is "power.revert-to-balanced" or "power.rekos-extreme-plan" ? 0 : 1).ToList();
 
         DispatchIfNecessary(() =>
         {

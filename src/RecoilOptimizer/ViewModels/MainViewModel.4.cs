@@ -30,7 +30,7 @@ namespace RecoilOptimizer.ViewModels
                 var scannedDevices = await _driverManagerService.ScanDevicesAndDriversAsync();
                 _allDriverDevices.Clear();
                 _allDriverDevices.AddRange(scannedDevices);
-                ApplyDriverFilter();
+                FilterDriversList();
 
                 TotalDevicesCount = scannedDevices.Count;
                 MissingDriversCount = scannedDevices.Count(d => d.IsMissingDriver);
@@ -42,7 +42,7 @@ namespace RecoilOptimizer.ViewModels
                 var updatedDevices = await _driverManagerService.CheckDriverUpdatesAsync(scannedDevices);
                 _allDriverDevices.Clear();
                 _allDriverDevices.AddRange(updatedDevices);
-                ApplyDriverFilter();
+                FilterDriversList();
 
                 TotalDevicesCount = updatedDevices.Count;
                 MissingDriversCount = updatedDevices.Count(d => d.IsMissingDriver);
@@ -122,7 +122,7 @@ namespace RecoilOptimizer.ViewModels
                     AvailableUpdatesCount = _allDriverDevices.Count(d => d.CanUpdate);
                     RecommendedDisableCount = _allDriverDevices.Count(d => d.Recommendation == DriverRecommendation.RecommendedDisable);
 
-                    ApplyDriverFilter();
+                    FilterDriversList();
                 }
                 else
                 {
@@ -159,7 +159,7 @@ namespace RecoilOptimizer.ViewModels
                     AvailableUpdatesCount = _allDriverDevices.Count(d => d.CanUpdate);
                     RecommendedDisableCount = _allDriverDevices.Count(d => d.Recommendation == DriverRecommendation.RecommendedDisable);
 
-                    ApplyDriverFilter();
+                    FilterDriversList();
                 }
                 else
                 {
@@ -207,7 +207,7 @@ namespace RecoilOptimizer.ViewModels
                 AvailableUpdatesCount = _allDriverDevices.Count(d => d.CanUpdate);
                 RecommendedDisableCount = _allDriverDevices.Count(d => d.Recommendation == DriverRecommendation.RecommendedDisable);
 
-                ApplyDriverFilter();
+                FilterDriversList();
 
                 var finalMsg = CurrentLanguage == "ES"
                     ? $"[Drivers OK] Se instalaron correctamente {successCount} controladores oficiales."
@@ -233,7 +233,7 @@ namespace RecoilOptimizer.ViewModels
         public void SetDriverCategory(string category)
         {
             SelectedDriverCategory = category;
-            ApplyDriverFilter();
+            FilterDriversList();
         }
 
         public void ApplyDriverFilter()
@@ -284,7 +284,7 @@ namespace RecoilOptimizer.ViewModels
             bool success = await _driverManagerService.RollbackDriverAsync(device);
             if (success)
             {
-                ApplyDriverFilter();
+                FilterDriversList();
                 AddLog($"[Driver Guardian OK] Controlador revertido con éxito para {device.DeviceName}.");
                 SuccessBannerText = CurrentLanguage == "ES" ? $"Controlador revertido para {device.DeviceName}" : $"Driver rolled back for {device.DeviceName}";
                 ShowSuccessBanner = true;
@@ -330,7 +330,7 @@ namespace RecoilOptimizer.ViewModels
             bool success = await _driverManagerService.CleanInstallGpuDriverAsync(device, device.IsCleanInstallRequested);
             if (success)
             {
-                ApplyDriverFilter();
+                FilterDriversList();
                 AddLog($"[GPU Clean Driver OK] Controlador gráfico instalado en modo puro sin bloatware.");
                 SuccessBannerText = CurrentLanguage == "ES" ? $"Instalación limpia completada para {device.DeviceName}" : $"Clean install completed for {device.DeviceName}";
                 ShowSuccessBanner = true;

@@ -409,7 +409,10 @@ namespace RecoilOptimizer.ViewModels
                 foreach (var tweak in AmdCpuTweaks) tweak.IsEnabled = false;
             }
 
-            foreach (var tweak in EnergyTweaks) tweak.IsEnabled = tweak.IsCompatible;
+            // "Revert to Balanced" would undo the RekOS plan: left off, as in SmartTune and Recommended.
+            foreach (var tweak in EnergyTweaks) tweak.IsEnabled = tweak.IsCompatible
+                && !tweak.EnglishName.Contains("Revert to Balanced", StringComparison.OrdinalIgnoreCase)
+                && !tweak.Name.Contains("Revert to Balanced", StringComparison.OrdinalIgnoreCase);
 
             foreach (var tweak in ShellTweaks)
             {

@@ -323,6 +323,7 @@ namespace RecoilOptimizer.ViewModels
 						}
 						DispatchIfNecessary(() => ProgressValue = current);
 					});
+					UpdateActivePowerPlan();
 				});
 				AddLog(isEs ? "[DONE] Escaneo de sistema completado." : "[DONE] System scan completed.");
 

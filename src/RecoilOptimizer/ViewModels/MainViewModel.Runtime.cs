@@ -128,6 +128,7 @@ public partial class MainViewModel
                 DisplayInfo? display = null;
                 try { display = _displayGuardianService.GetPrimaryDisplayInfo(); }
                 catch (Exception ex) { AddLog($"[Display Guardian] {ex.Message}"); }
+                UpdateActivePowerPlan();
 
                 return (Cpu: _systemUtilities.GetCpuModel(), Gpu: _systemUtilities.GetGpuModel(), Ram: _systemUtilities.GetSystemRam(),
                         Storage: _systemUtilities.GetStorageDriveType(), Laptop: _systemUtilities.IsLaptop(),
@@ -169,6 +170,14 @@ public partial class MainViewModel
         {
             AddLog(isEs ? $"[Hardware ERROR] Falló la detección de hardware: {ex.Message}" : $"[Hardware ERROR] Hardware detection failed: {ex.Message}");
         }
+    }
+
+    /// <summary>Reads the active plan's name: the text in parentheses of 'powercfg /getactivescheme'.</summary>
+    private void UpdateActivePowerPlan()
+    {
+        string output = _processRunner.Run("powercfg.exe", "/getactivescheme", 15000).StandardOutput;
+        int open = output.IndexOf('('), close = output.LastIndexOf(')');
+        if (open >= 0 && close > open) DispatchIfNecessary(() => ActivePowerPlan = output[(open + 1)..close]);
     }
 
     private void StartLiveMetricsTimer()

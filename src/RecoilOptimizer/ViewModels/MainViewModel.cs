@@ -402,6 +402,10 @@ namespace RecoilOptimizer.ViewModels
                 {
                     SetLanguage(saved);
                 }
+                else
+                {
+                    SetLanguage("ES");
+                }
 
                 // Theme preference
                 var savedTheme = _registryService.ReadValue(RegistryHive.CurrentUser,
