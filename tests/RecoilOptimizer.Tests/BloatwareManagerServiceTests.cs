@@ -21,7 +21,7 @@ public class BloatwareManagerServiceTests
     [Fact]
     public async Task Scan_ClassifiesTheAppxPackages_ByRiskCategoryAndProtection()
     {
-        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(0, AppxJson, string.Empty, false));
+        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(0, AppxJson, string.Empty));
         var service = new BloatwareManagerService(runner, new FakeSystemUtilities());
         var steps = new List<int>();
 
@@ -59,8 +59,8 @@ public class BloatwareManagerServiceTests
     public async Task Batch_CountsSuccessesAndFailures_AndMarksOnlyTheRemovedApps()
     {
         var runner = new ScriptedProcessRunner((_, args) => args.Contains("Microsoft.BingNews_")
-            ? new ProcessRunResult(0, string.Empty, string.Empty, false)
-            : new ProcessRunResult(1, string.Empty, "Remove-AppxPackage : Deployment failed with HRESULT: 0x80073CFA", false));
+            ? new ProcessRunResult(0, string.Empty, string.Empty)
+            : new ProcessRunResult(1, string.Empty, "Remove-AppxPackage : Deployment failed with HRESULT: 0x80073CFA"));
         var news = App("Microsoft.BingNews");
         var solitaire = App("Microsoft.MicrosoftSolitaireCollection");
         var store = App("Microsoft.WindowsStore", isProtected: true);

@@ -9,7 +9,7 @@ public class DriverManagerServiceTests
     public async Task SentinelTask_IsCreatedMonthlyAsSystem_AndDeleted_SucceedingOnlyOnExitCodeZero()
     {
         int exitCode = 0;
-        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(exitCode, string.Empty, string.Empty, false));
+        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(exitCode, string.Empty, string.Empty));
         var service = new DriverManagerService(runner);
 
         Assert.True(await service.EnableDriverSentinelTaskAsync(true));

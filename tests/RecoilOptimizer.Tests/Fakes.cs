@@ -12,11 +12,8 @@ public sealed class RecordingRegistry : IRegistryService
 
     private static string Key(RegistryHive hive, string path, string name) => $"{hive}\\{path}\\{name}";
 
-    public int BackupCount => 0;
     public object? ReadValue(RegistryHive hive, string subKeyPath, string valueName) =>
         Values.TryGetValue(Key(hive, subKeyPath, valueName), out var v) ? v : null;
-    public (object? Value, RegistryValueKind Kind, bool Exists) ReadValueWithKind(RegistryHive hive, string subKeyPath, string valueName) =>
-        (ReadValue(hive, subKeyPath, valueName), RegistryValueKind.Unknown, ReadValue(hive, subKeyPath, valueName) != null);
     public bool WriteValue(RegistryHive hive, string subKeyPath, string valueName, object value, RegistryValueKind kind)
     {
         WriteValueStrict(hive, subKeyPath, valueName, value, kind);
@@ -40,10 +37,7 @@ public sealed class RecordingRegistry : IRegistryService
         Calls.Add($"deletekey {hive}\\{subKeyPath}");
         return true;
     }
-    public void ClearBackups() { }
     public bool RestoreValue(RegistryHive hive, string subKeyPath, string valueName) => DeleteValue(hive, subKeyPath, valueName);
-    public bool ApplyTweaks(IEnumerable<RegistryTweakInfo> tweaks) => true;
-    public bool RevertTweaks(IEnumerable<RegistryTweakInfo> tweaks) => true;
     public bool IsDwordValueSet(RegistryHive hive, string subKeyPath, string valueName, int expectedValue) =>
         ReadValue(hive, subKeyPath, valueName) is int v && v == expectedValue;
     public bool ExportBackupReg(IEnumerable<RegistryTweakInfo> tweaks, string filePath) => false;
@@ -56,7 +50,7 @@ public sealed class ScriptedProcessRunner : IProcessRunner
     public List<string> Calls { get; } = new();
 
     public ScriptedProcessRunner(Func<string, string, ProcessRunResult>? respond = null) =>
-        _respond = respond ?? ((_, _) => new ProcessRunResult(0, string.Empty, string.Empty, false));
+        _respond = respond ?? ((_, _) => new ProcessRunResult(0, string.Empty, string.Empty));
 
     public Task<ProcessRunResult> RunAsync(string fileName, string arguments, int timeoutMs = 10000, CancellationToken cancellationToken = default) =>
         Task.FromResult(Run(fileName, arguments, timeoutMs));

@@ -85,7 +85,7 @@ public class SystemFactsRulesTests
             GUID del plan de energía: 8c5e7fda-e8bf-4a96-9a85-a6e23a8c635c  (Alto rendimiento)
             GUID del plan de energía: 0d9e5b2a-1111-2222-3333-444455556666  (RekOS Extreme)
             """;
-        var runner = new ScriptedProcessRunner((_, args) => new ProcessRunResult(0, args == "/list" ? list : string.Empty, string.Empty, false));
+        var runner = new ScriptedProcessRunner((_, args) => new ProcessRunResult(0, args == "/list" ? list : string.Empty, string.Empty));
 
         bool activated = new SystemUtilities(runner).ActivatePowerPlanByRegex(pattern);
 

@@ -32,13 +32,6 @@ public sealed class FakeSystemUtilities : ISystemUtilities
 public sealed class FakeDisplayGuardian(DisplayInfo primary) : IDisplayGuardianService
 {
     public DisplayInfo GetPrimaryDisplayInfo() => primary;
-    public IReadOnlyList<int> GetSupportedRefreshRates(string? deviceName = null) => Array.Empty<int>();
-    public bool ApplyRefreshRate(int targetHz, string? deviceName = null) => false;
-    public bool SyncMaximumRefreshRate(out int appliedHz, string? deviceName = null)
-    {
-        appliedHz = 0;
-        return false;
-    }
 }
 
 /// <summary>Diagnóstico de latencia con una resolución de temporizador fijada por la prueba.</summary>

@@ -16,18 +16,33 @@ public class SystemProcessRunnerTests
 
         Assert.Equal(3, result.ExitCode);
         Assert.Contains("recoil", result.StandardOutput);
-        Assert.False(result.TimedOut);
     }
 
     [Fact]
     public void Run_KillsAProcessPastItsTimeout_AndReportsIt()
     {
-        var (file, args) = OperatingSystem.IsWindows() ? ("ping.exe", "-n 30 127.0.0.1") : ("sleep", "30");
+        // El proceso escribe su PID antes de dormir 30 s.
+        var (file, args, timeoutMs) = OperatingSystem.IsWindows()
+            ? ("powershell.exe", "-NoProfile -Command \"$PID; Start-Sleep -Seconds 30\"", 5000)
+            : ("/bin/sh", "-c \"echo $$; exec sleep 30\"", 500);
         var watch = Stopwatch.StartNew();
-        var result = new SystemProcessRunner().Run(file, args, timeoutMs: 500);
+        var result = new SystemProcessRunner().Run(file, args, timeoutMs);
 
-        Assert.True(result.TimedOut);
         Assert.NotEqual(0, result.ExitCode);
-        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(15));
+        Assert.True(HasExited(int.Parse(result.StandardOutput.Trim())));
+    }
+
+    private static bool HasExited(int pid)
+    {
+        try
+        {
+            using var process = Process.GetProcessById(pid);
+            return process.HasExited;
+        }
+        catch (ArgumentException)
+        {
+            return true;
+        }
     }
 }

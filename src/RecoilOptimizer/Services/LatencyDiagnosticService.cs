@@ -183,7 +183,7 @@ public sealed class LatencyDiagnosticService : ILatencyDiagnosticService
             HighestDriverLatencyMicroseconds = Math.Max(HighestDriverLatencyMicroseconds, CurrentDpcLatencyMicroseconds);
             UpdateTexts();
             sample = new LatencySampleEventArgs(CurrentDpcLatencyMicroseconds, PeakDpcLatencyMicroseconds, LatencyStatus,
-                HighestLatencyDriver, HighestDriverLatencyMicroseconds, DateTime.Now);
+                HighestLatencyDriver, HighestDriverLatencyMicroseconds);
         }
         SampleUpdated?.Invoke(this, sample);
     }

@@ -8,15 +8,8 @@ namespace RecoilOptimizer.Services;
 /// </summary>
 public class RegistryOperationException : Exception
 {
-    public RegistryHive Hive { get; }
-    public string SubKeyPath { get; }
-    public string ValueName { get; }
-
     public RegistryOperationException(RegistryHive hive, string subKeyPath, string valueName, string operation, Exception inner)
         : base($"Fallo de {operation} en {hive}\\{subKeyPath}\\{valueName}: {inner.Message}", inner)
     {
-        Hive = hive;
-        SubKeyPath = subKeyPath;
-        ValueName = valueName;
     }
 }

@@ -47,7 +47,7 @@ public sealed class SystemProcessRunner : IProcessRunner
 
         string stdout = await stdoutTask.ConfigureAwait(false);
         string stderr = await stderrTask.ConfigureAwait(false);
-        return new ProcessRunResult(timedOut ? -1 : process.ExitCode, stdout, stderr, timedOut);
+        return new ProcessRunResult(timedOut ? -1 : process.ExitCode, stdout, stderr);
     }
 
     public ProcessRunResult Run(string fileName, string arguments, int timeoutMs = 10000) =>

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace RecoilOptimizer.Security;
 
@@ -8,10 +7,4 @@ namespace RecoilOptimizer.Security;
 /// </summary>
 public interface IApiIntegrityGuard : IDisposable
 {
-    bool IsProtectionEnabled { get; set; }
-    string? LastEnforcedViolation { get; }
-    IReadOnlyList<ApiHookCheckResult> AuditNativeExports();
-    PeIntegrityCheckResult AuditPeSectionIntegrity(string moduleName);
-    bool IsHookDetected();
-    void EnforceApiIntegrity();
 }

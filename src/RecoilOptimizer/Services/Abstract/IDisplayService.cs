@@ -26,7 +26,4 @@ public record DisplayInfo(
 public interface IDisplayGuardianService
 {
     DisplayInfo GetPrimaryDisplayInfo();
-    IReadOnlyList<int> GetSupportedRefreshRates(string? deviceName = null);
-    bool ApplyRefreshRate(int targetHz, string? deviceName = null);
-    bool SyncMaximumRefreshRate(out int appliedHz, string? deviceName = null);
 }

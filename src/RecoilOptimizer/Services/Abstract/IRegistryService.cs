@@ -9,19 +9,14 @@ namespace RecoilOptimizer.Services.Abstract;
 /// </summary>
 public interface IRegistryService
 {
-    int BackupCount { get; }
     object? ReadValue(RegistryHive hive, string subKeyPath, string valueName);
-    (object? Value, RegistryValueKind Kind, bool Exists) ReadValueWithKind(RegistryHive hive, string subKeyPath, string valueName);
     bool WriteValue(RegistryHive hive, string subKeyPath, string valueName, object value, RegistryValueKind kind);
     void WriteValueStrict(RegistryHive hive, string subKeyPath, string valueName, object value, RegistryValueKind kind = RegistryValueKind.DWord);
     void DeleteValueStrict(RegistryHive hive, string subKeyPath, string valueName);
     bool DeleteValue(RegistryHive hive, string subKeyPath, string valueName);
     string[] GetSubKeyNames(RegistryHive hive, string subKeyPath);
     bool DeleteSubKey(RegistryHive hive, string subKeyPath);
-    void ClearBackups();
     bool RestoreValue(RegistryHive hive, string subKeyPath, string valueName);
-    bool ApplyTweaks(IEnumerable<RegistryTweakInfo> tweaks);
-    bool RevertTweaks(IEnumerable<RegistryTweakInfo> tweaks);
     bool IsDwordValueSet(RegistryHive hive, string subKeyPath, string valueName, int expectedValue);
     bool ExportBackupReg(IEnumerable<RegistryTweakInfo> tweaks, string filePath);
 }

@@ -8,14 +8,13 @@ namespace RecoilOptimizer.Services.Abstract;
 public sealed class LatencySampleEventArgs : EventArgs
 {
     public LatencySampleEventArgs(double currentDpcLatencyMicroseconds, double peakDpcLatencyMicroseconds, string latencyStatus,
-        string highestLatencyDriver, double highestDriverLatencyMicroseconds, DateTime timestamp)
+        string highestLatencyDriver, double highestDriverLatencyMicroseconds)
     {
         CurrentDpcLatencyMicroseconds = currentDpcLatencyMicroseconds;
         PeakDpcLatencyMicroseconds = peakDpcLatencyMicroseconds;
         LatencyStatus = latencyStatus;
         HighestLatencyDriver = highestLatencyDriver;
         HighestDriverLatencyMicroseconds = highestDriverLatencyMicroseconds;
-        Timestamp = timestamp;
     }
 
     public double CurrentDpcLatencyMicroseconds { get; }
@@ -23,5 +22,4 @@ public sealed class LatencySampleEventArgs : EventArgs
     public string LatencyStatus { get; }
     public string HighestLatencyDriver { get; }
     public double HighestDriverLatencyMicroseconds { get; }
-    public DateTime Timestamp { get; }
 }
