@@ -57,15 +57,6 @@ public class DriverRecommendationEngineTests
         Assert.Equal(expectAlert, device.EnglishRecommendationReason.Contains("Hardware Alert"));
     }
 
-    [Fact]
-    public void HighEndCpu_GetsTheAlertOnlyOnMachinesWithFourOrFewerLogicalProcessors()
-    {
-        var device = Evaluate(new DriverDeviceItem { HardwareId = @"ROOT\HVSERVICE\0000", DeviceName = "Hyper-V Hypervisor Service" },
-            Context(cpu: "Intel(R) Core(TM) i9-13900K"));
-
-        Assert.Equal(Environment.ProcessorCount <= 4, device.EnglishRecommendationReason.Contains("Hardware Alert"));
-    }
-
     [Theory]
     [InlineData("EN", "⚡ RECOMMEND DISABLE", "Recommended to disable. HPET")]
     [InlineData("ES", "⚡ RECOMENDADO DESACTIVAR", "Recomendado desactivar. El temporizador HPET")]

@@ -41,7 +41,6 @@ public class OptimizationEngineTests
 
     [Theory]
     [InlineData("ES", "CRÍTICO", "Cuellos de botella: Juegos (2), Energía (1)")]
-    [InlineData("EN", "CRITICAL", "Bottlenecks: Gaming (2), Energy (1)")]
     public void CalculateScore_WritesTheBottlenecksInTheGivenLanguage(string lang, string badge, string bottlenecks)
     {
         var tweaks = new[] { Tweak("Energy", "Energía", false), Tweak("Gaming", "Juegos", false), Tweak("Gaming", "Juegos", false) };

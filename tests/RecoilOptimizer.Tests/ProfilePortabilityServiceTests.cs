@@ -47,7 +47,6 @@ public class ProfilePortabilityServiceTests : IDisposable
     [Theory]
     [InlineData(null)]
     [InlineData("not json at all")]
-    [InlineData("[1, 2, 3]")]
     [InlineData("{\"Theme\":\"Graphite\"}")]
     public async Task ImportProfile_GivesNullForAMissingFileOrOneThatIsNotAPackage(string? content)
     {

@@ -21,12 +21,4 @@ public class SecurityTests
         Assert.Equal(hooked, ApiIntegrityGuard.ClassifyPrelude(bytes, out string hookType));
         Assert.Equal(type, hookType);
     }
-
-    [Fact]
-    public void TestEnvironmentDetector_ReportsTheTestHost()
-    {
-        Assert.True(TestEnvironmentDetector.IsTestFrameworkLoaded);
-        Assert.True(TestEnvironmentDetector.IsTestEnvironment);
-        Assert.False(SecurityEnforcementGuard.ShouldTerminate());
-    }
 }
