@@ -27,7 +27,7 @@ public class DriverManagerServiceTests
     [Fact]
     public async Task EnableDriver_WhenPnputilAndEnablePnpDeviceBothFail_ReturnsFalseAndLeavesDeviceDisabled()
     {
-        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(1, "Failed to enable device.", string.Empty, false));
+        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(1, "Failed to enable device.", string.Empty));
         var device = new DriverDeviceItem { DeviceName = "Wi-Fi", HardwareId = @"PCI\VEN_8086&DEV_2723", IsDisabled = true };
 
         Assert.False(await new DriverManagerService(runner).EnableDriverAsync(device));
