@@ -143,6 +143,7 @@ public partial class MainViewModel : ObservableObject
                 DispatchIfNecessary(() => ProgressValue++);
             }
         }
+        UpdateActivePowerPlan();
     }
 
     public async Task RevertAsync()
@@ -202,5 +203,6 @@ public partial class MainViewModel : ObservableObject
                 DispatchIfNecessary(() => ProgressValue++);
             }
         }
+        UpdateActivePowerPlan();
     }
 }
