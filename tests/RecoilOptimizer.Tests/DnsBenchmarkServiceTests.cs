@@ -28,6 +28,8 @@ public class DnsBenchmarkServiceTests
     [Fact]
     public async Task Benchmark_ReturnsEveryProvider_OrderedByLatencyMeasuredAgainstTheResponder()
     {
+        // Con 2 núcleos el pool arranca con 2 hilos: si el host de pruebas los ocupa, la respuesta espera a que se inyecte otro y la latencia se infla.
+        ThreadPool.SetMinThreads(16, 16);
         using var slow = Respond("127.0.0.21", 500);
         using var fast = Respond("127.0.0.22", 20);
         using var middle = Respond("127.0.0.23", 200);
