@@ -37,4 +37,40 @@ public class DriverManagerServiceTests
         Assert.StartsWith("pnputil.exe /enable-device", runner.Calls[0]);
         Assert.Contains("Enable-PnpDevice", runner.Calls[1]);
     }
+
+    [Fact]
+    public async Task RollbackDriver_WhenNoBackedUpInfReinstalls_ReturnsFalseAndLeavesTheDeviceUnreverted()
+    {
+        string backup = Directory.CreateTempSubdirectory("recoil-driver").FullName;
+        File.WriteAllText(Path.Combine(backup, "oem7.inf"), "[Version]");
+        var runner = new ScriptedProcessRunner((_, _) => new ProcessRunResult(1, "Failed to install the driver.", string.Empty));
+        var failing = new DriverDeviceItem { DeviceName = "Wi-Fi", HasBackup = true, BackupPath = backup, Status = "Al Día" };
+        var noFolder = new DriverDeviceItem { DeviceName = "Audio", HasBackup = true, BackupPath = Path.Combine(backup, "missing"), Status = "Al Día" };
+
+        Assert.False(await new DriverManagerService(runner).RollbackDriverAsync(failing));
+        Assert.False(await new DriverManagerService(runner).RollbackDriverAsync(noFolder));
+
+        Assert.Equal("Al Día", failing.Status);
+        Assert.Equal("Al Día", noFolder.Status);
+        Assert.Contains("/add-driver", Assert.Single(runner.Calls));
+        Directory.Delete(backup, recursive: true);
+    }
+
+    [Fact]
+    public async Task VerifyDriverSignature_WithoutAReadableSignature_ReportsTheDriverUnverified()
+    {
+        string backup = Directory.CreateTempSubdirectory("recoil-driver").FullName;
+        File.WriteAllText(Path.Combine(backup, "unsigned.sys"), "not a signed image");
+        var unsigned = new DriverDeviceItem { DeviceName = "Wi-Fi", BackupPath = backup };
+        var noFile = new DriverDeviceItem { DeviceName = "Audio" };
+        var service = new DriverManagerService(new ScriptedProcessRunner());
+
+        Assert.False(await service.VerifyDriverSignatureAsync(unsigned));
+        Assert.False(await service.VerifyDriverSignatureAsync(noFile));
+
+        Assert.False(unsigned.IsSignatureVerified);
+        Assert.False(noFile.IsSignatureVerified);
+        Assert.DoesNotContain("✓", noFile.SignatureStatus);
+        Directory.Delete(backup, recursive: true);
+    }
 }

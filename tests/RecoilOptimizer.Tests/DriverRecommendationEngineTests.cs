@@ -21,14 +21,22 @@ public class DriverRecommendationEngineTests
     [InlineData(@"ACPI\PNP0C0A\1", false, false, DriverRecommendation.RecommendedDisable)]
     [InlineData(@"ACPI\PNP0C0A\1", false, true, DriverRecommendation.RecommendedKeepDisabled)]
     [InlineData(@"ACPI\PNP0C0A\1", true, false, DriverRecommendation.RecommendedKeepEnabled)]
-    [InlineData(@"ACPI\PNP0C14\0", false, false, DriverRecommendation.RecommendedDisable)]
-    [InlineData(@"ACPI\PNP0C14\0", true, false, DriverRecommendation.RecommendedKeepEnabled)]
+    [InlineData(@"HID\HID_DEVICE_UP:0020_U:0041", false, false, DriverRecommendation.RecommendedDisable)]
+    [InlineData(@"HID\HID_DEVICE_UP:0020_U:0041", true, false, DriverRecommendation.RecommendedKeepEnabled)]
     public void BatteriesAndSensors_AreDisabledOnDesktops_AndKeptOnLaptops(string hardwareId, bool laptop, bool disabled, DriverRecommendation expected)
     {
         var device = Evaluate(new DriverDeviceItem { HardwareId = hardwareId, DeviceName = "ACPI device", IsDisabled = disabled }, Context(laptop: laptop));
 
         Assert.Equal(expected, device.Recommendation);
         Assert.True(device.HasRecommendation);
+    }
+
+    [Fact]
+    public void AcpiManagementInterface_IsNoSensor_AndGetsNoDisableAdvice()
+    {
+        var device = Evaluate(new DriverDeviceItem { HardwareId = @"ACPI\PNP0C14\0", DeviceName = "Microsoft Windows Management Interface for ACPI" }, Context());
+
+        Assert.NotEqual(DriverRecommendation.RecommendedDisable, device.Recommendation);
     }
 
     [Theory]

@@ -86,6 +86,9 @@ namespace RecoilOptimizer.ViewModels
                     DisabledDriversCount = _allDriverDevices.Count(d => d.IsDisabled);
                     MissingDriversCount = _allDriverDevices.Count(d => d.IsMissingDriver);
                     AvailableUpdatesCount = _allDriverDevices.Count(d => d.CanUpdate);
+                    RecommendedDisableCount = _allDriverDevices.Count(d => d.Recommendation == DriverRecommendation.RecommendedDisable);
+
+                    FilterDriversList();
                 }
                 else
                 {

@@ -33,7 +33,7 @@ public partial class MainViewModel : ObservableObject
             {
                 if (d.Recommendation != DriverRecommendation.RecommendedKeepDisabled) return false;
             }
-            else if (cat != "All")
+            else if (cat != "All" && cat != "Todos")
             {
                 bool match = d.DeviceCategory.Equals(cat, System.StringComparison.OrdinalIgnoreCase);
                 if (!match)

@@ -391,9 +391,6 @@ namespace RecoilOptimizer.Services
             if (ContainsIgnoreCase(cat, "Sensor") || ContainsIgnoreCase(name, "Sensor"))
                 return true;
 
-            if (ContainsIgnoreCase(hwId, "ACPI\\PNP0C14") || ContainsIgnoreCase(instId, "ACPI\\PNP0C14"))
-                return true;
-
             if (ContainsIgnoreCase(hwId, "ACPI\\MSFT0001") || ContainsIgnoreCase(instId, "ACPI\\MSFT0001"))
                 return true;
 

@@ -531,7 +531,7 @@ namespace RecoilOptimizer.Services
                             string content = File.ReadAllText(filePath);
                             if (!string.IsNullOrEmpty(vid) && !string.IsNullOrEmpty(did))
                             {
-                                if (content.Contains(vid, StringComparison.OrdinalIgnoreCase) && content.Contains(did, StringComparison.OrdinalIgnoreCase))
+                                if (content.Contains($"{vid}&{did}", StringComparison.OrdinalIgnoreCase))
                                 {
                                     return filePath;
                                 }
@@ -715,7 +715,7 @@ namespace RecoilOptimizer.Services
                     }
                 };
 
-                _ = await Task.WhenAny(Task.Run(wuaSearch), Task.Delay(3500)).ConfigureAwait(false);
+                await Task.Run(wuaSearch).ConfigureAwait(false);
 
                 return devices;
             });
@@ -917,7 +917,7 @@ namespace RecoilOptimizer.Services
                         // 4. Paso 4 Fallback: Windows Update Agent COM nativo local
                         if (!installedViaWua)
                         {
-                            _ = await Task.WhenAny(Task.Run(() =>
+                            await Task.Run(() =>
                             {
                                 object? sessionObj = null;
                                 object? searcherObj = null;
@@ -993,7 +993,7 @@ namespace RecoilOptimizer.Services
                                     SafeReleaseCom(searcherObj);
                                     SafeReleaseCom(sessionObj);
                                 }
-                            }, ct), Task.Delay(8000, ct)).ConfigureAwait(false);
+                            }, ct).ConfigureAwait(false);
                         }
                     }
                     else
@@ -1193,6 +1193,7 @@ namespace RecoilOptimizer.Services
 
             try
             {
+                bool reinstalled = false;
                 if (!string.IsNullOrEmpty(device.BackupPath) && Directory.Exists(device.BackupPath))
                 {
                     var osReport = WindowsVersionGuard.AuditCurrentEnvironment();
@@ -1204,7 +1205,8 @@ namespace RecoilOptimizer.Services
                         string fallbackArgs = osReport.IsWindows7
                             ? $"-i -a \"{Path.Combine(device.BackupPath, "*.inf")}\""
                             : $"/add-driver \"{Path.Combine(device.BackupPath, "*.inf")}\" /install";
-                        await _processRunner.RunAsync("pnputil", fallbackArgs, 120000, timeoutCts.Token);
+                        var fallbackRes = await _processRunner.RunAsync("pnputil", fallbackArgs, 120000, timeoutCts.Token);
+                        reinstalled = fallbackRes.ExitCode == 0 || fallbackRes.ExitCode == 259 || fallbackRes.ExitCode == 3010;
                     }
                     else
                     {
@@ -1219,10 +1221,12 @@ namespace RecoilOptimizer.Services
 
                             if (res.ExitCode == 3010)
                             {
+                                reinstalled = true;
                                 Report($"[Driver Guardian OK] Reinstalación completada con éxito para {device.DeviceName}. Reinicio del sistema requerido (Código 3010).");
                             }
                             else if (res.ExitCode == 0 || res.ExitCode == 259)
                             {
+                                reinstalled = true;
                                 Report($"[Driver Guardian OK] Reversión completada con éxito para {device.DeviceName}.");
                             }
                             else
@@ -1231,6 +1235,12 @@ namespace RecoilOptimizer.Services
                             }
                         }
                     }
+                }
+
+                if (!reinstalled)
+                {
+                    Report($"[Driver Guardian Error] No se pudo reinstalar el controlador respaldado para {device.DeviceName}.");
+                    return false;
                 }
 
                 device.CurrentDriverVersion = !string.IsNullOrEmpty(device.BackupDriverVersion) ? device.BackupDriverVersion : "Driver Previo";
@@ -1317,17 +1327,17 @@ namespace RecoilOptimizer.Services
                 {
                     if (osReport.IsWindows7)
                     {
-                        device.IsSignatureVerified = true;
-                        device.SignatureStatus = "✓ WHQL SHA-2 Certificado (Win7)";
+                        device.IsSignatureVerified = false;
+                        device.SignatureStatus = "✗ Firma SHA-2 no verificada (Win7)";
                     }
                     else
                     {
-                        device.IsSignatureVerified = true;
-                        device.SignatureStatus = "✓ WHQL Original Certificado";
+                        device.IsSignatureVerified = false;
+                        device.SignatureStatus = "✗ Firma no verificada";
                     }
                 }
 
-                return Task.FromResult(true);
+                return Task.FromResult(signatureValid);
             }
             catch (Exception ex)
             {
