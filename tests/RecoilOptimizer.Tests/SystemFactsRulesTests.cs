@@ -92,4 +92,19 @@ public class SystemFactsRulesTests
         Assert.Equal(expectedCall != null, activated);
         Assert.Equal(expectedCall, runner.Calls.Skip(1).SingleOrDefault());
     }
+
+    [Fact]
+    public void Governor_OnALaptop_TracksTheGameAndLeavesTheUsersPlanAloneOnStop()
+    {
+        var system = new FakeSystemUtilities { Laptop = true };
+        var governor = new ProcessGovernorAgent(system);
+        string game = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
+        governor.RegisterTargetGame(game);
+
+        Assert.Equal(game, governor.ScanOnce());
+        governor.Stop();
+
+        Assert.Null(governor.ActiveGameName);
+        Assert.Empty(system.ActivatedPlans);
+    }
 }

@@ -10,6 +10,8 @@ public sealed class FakeSystemUtilities : ISystemUtilities
     public string Ram { get; init; } = string.Empty;
     public string Storage { get; init; } = string.Empty;
     public int RefreshRate { get; init; }
+    public bool Laptop { get; init; }
+    public List<string> ActivatedPlans { get; } = new();
 
     public string GetOperatingSystemName() => "Windows 11 Pro 24H2 (Build 26100)";
     public int GetWindowsBuildNumber() => 26100;
@@ -20,10 +22,14 @@ public sealed class FakeSystemUtilities : ISystemUtilities
     public double GetSystemRamGb() => 0;
     public string GetStorageDriveType() => Storage;
     public int GetPrimaryDisplayRefreshRate() => RefreshRate;
-    public bool IsLaptop() => false;
+    public bool IsLaptop() => Laptop;
     public bool IsBitLockerActive() => false;
     public bool IsAdministrator() => true;
-    public bool ActivatePowerPlanByRegex(string namePattern) => false;
+    public bool ActivatePowerPlanByRegex(string namePattern)
+    {
+        ActivatedPlans.Add(namePattern);
+        return false;
+    }
     public bool CreateRestorePoint(string description) => false;
     public bool GenerateRevertCommandsScript(string outputPath) => false;
 }

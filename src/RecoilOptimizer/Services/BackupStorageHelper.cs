@@ -79,6 +79,12 @@ public static class BackupStorageHelper
             {
                 string safePath = Path.Combine(programData, "RecoilOptimizer", "Backups");
                 Directory.CreateDirectory(safePath);
+
+                // La carpeta compartida puede existir sin permiso de escritura para este usuario
+                string testFile = Path.Combine(safePath, $".write_probe_{Guid.NewGuid():N}");
+                File.WriteAllText(testFile, "test");
+                File.Delete(testFile);
+
                 return safePath;
             }
         }

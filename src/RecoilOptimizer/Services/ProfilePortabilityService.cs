@@ -72,6 +72,11 @@ public sealed class ProfilePortabilityService : IProfilePortabilityService
             _logger($"[PORTABILITY] El archivo no contiene un perfil .recoil válido: {ex.Message}");
             return null;
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _logger($"[PORTABILITY] No se pudo leer el perfil '{filePath}': {ex.Message}");
+            return null;
+        }
     }
 
     public bool ApplyImportedProfile(RecoilExportPackage package, IEnumerable<TweakItem> destinationTweaks, out int appliedCount, out int skippedCount)

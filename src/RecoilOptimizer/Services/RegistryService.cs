@@ -193,7 +193,7 @@ public class RegistryService : IRegistryService
             string childName = subKeyPath[(lastSlash + 1)..];
 
             using RegistryKey? parentKey = GetBaseKey(hive).OpenSubKey(parentPath, writable: true);
-            parentKey?.DeleteSubKey(childName, throwOnMissingSubKey: false);
+            parentKey?.DeleteSubKeyTree(childName, throwOnMissingSubKey: false);
             return true;
         }
         catch (Exception)

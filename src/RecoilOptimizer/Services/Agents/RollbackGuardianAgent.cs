@@ -87,7 +87,7 @@ public sealed class RollbackGuardianAgent
                         var info = new FileInfo(file);
                         AvailableSnapshots.Add(new SnapshotMetadata(
                             FilePath: file,
-                            Timestamp: info.CreationTime,
+                            Timestamp: info.CreationTimeUtc,
                             Reason: "Pre-Flight Registry Snapshot",
                             TweakCount: 0
                         ));

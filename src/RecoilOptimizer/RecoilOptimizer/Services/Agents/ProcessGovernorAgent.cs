@@ -199,8 +199,8 @@ namespace RecoilOptimizer.Services.Agents
             {
                 _isRunning = false;
 
+                // _cts queda cancelado: un escaneo que esperaba el bloqueo no vuelve a detectar el juego
                 CancellationTokenSource? cts = _cts;
-                _cts = null;
                 try
                 {
                     cts?.Cancel();
@@ -208,14 +208,17 @@ namespace RecoilOptimizer.Services.Agents
                 catch (ObjectDisposedException)
                 {
                 }
+                cts?.Dispose();
 
                 _monitorTask = null;
 
-                // Restaurar plan de energía previo si nos quedamos monitoreando un juego activo
+                // Restaurar plan de energía previo si se cambió para un juego activo que seguimos monitoreando
                 if (_activeGameName != null)
                 {
-                    string prevGuid = _previousPowerPlanGuid ?? "381b4222";
-                    _systemUtilities.ActivatePowerPlanByRegex(prevGuid);
+                    if (_previousPowerPlanGuid != null)
+                    {
+                        _systemUtilities.ActivatePowerPlanByRegex(_previousPowerPlanGuid);
+                    }
                     _previousPowerPlanGuid = null;
                     _activeGameName = null;
                     _activeGamePid = null;
@@ -394,7 +397,7 @@ namespace RecoilOptimizer.Services.Agents
                                     bool isDualCcdX3d = _topologyAgent?.DetectArchitecture(_cpuModel) == HardwareTopologyAgent.CpuArchitectureType.Amd3dVCacheDualCcd;
                                     if (!isLaptop && !isDualCcdX3d)
                                     {
-                                        _previousPowerPlanGuid = GetCurrentPowerPlanGuid();
+                                        _previousPowerPlanGuid = GetCurrentPowerPlanGuid() ?? "381b4222";
                                         _logger?.Invoke($"[Detector de Juegos] Activando plan RekOS Extreme para sesión competitiva: {p.ProcessName} (Plan previo guardado: {_previousPowerPlanGuid ?? "381b4222"})...");
                                         _systemUtilities.ActivatePowerPlanByRegex("RekOS");
                                     }
