@@ -66,7 +66,8 @@ namespace RecoilOptimizer.Views
                 var resourceInfo = Application.GetResourceStream(new Uri("pack://application:,,,/RecoilOptimizer;component/Resources/app_icon.ico"));
                 if (resourceInfo != null)
                 {
-                    var decoder = System.Windows.Media.Imaging.BitmapDecoder.Create(resourceInfo.Stream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                    using var iconStream = resourceInfo.Stream;
+                    var decoder = System.Windows.Media.Imaging.BitmapDecoder.Create(iconStream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
                     var bestFrame = decoder.Frames.FirstOrDefault(f => f.PixelWidth >= 256) ?? decoder.Frames[0];
                     Icon = bestFrame;
                 }
@@ -169,7 +170,7 @@ namespace RecoilOptimizer.Views
                     PlayStaggeredReveal();
                 }));
                 
-                Icon = new BitmapImage(new Uri("pack://application:,,,/RecoilOptimizer;component/Resources/app_icon.ico"));
+                Icon ??= new BitmapImage(new Uri("pack://application:,,,/RecoilOptimizer;component/Resources/app_icon.ico"));
             }
             catch { /* ignored */ }
 

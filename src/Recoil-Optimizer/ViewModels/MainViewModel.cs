@@ -71,10 +71,10 @@ namespace RecoilOptimizer.ViewModels
                                 System.IO.Directory.CreateDirectory(reportsDir);
                             }
                             string htmlPath = System.IO.Path.Combine(reportsDir, "RECOIL_OPTIMIZATION_REPORT.html");
-                            GenerateTechnicalReportHtml(htmlPath);
-                            AddLog(isEs
-                                ? "[OK] Informe técnico HTML generado automáticamente en: " + htmlPath
-                                : "[OK] Technical HTML report auto-generated at: " + htmlPath);
+                            if (GenerateTechnicalReportHtml(htmlPath))
+                                AddLog(isEs
+                                    ? "[OK] Informe técnico HTML generado automáticamente en: " + htmlPath
+                                    : "[OK] Technical HTML report auto-generated at: " + htmlPath);
                         }
                         catch (Exception)
                         {
@@ -225,6 +225,7 @@ namespace RecoilOptimizer.ViewModels
                     File.WriteAllText(readmePath, readmeText);
 
                     // Also copy to Desktop\Backups when it differs from the backup folder
+                    string savedIn = backupDir + " y " + desktopBackupDir;
                     try
                     {
                         if (desktopBackupDir != backupDir && File.Exists(backupReg))
@@ -236,9 +237,13 @@ namespace RecoilOptimizer.ViewModels
                             File.Copy(readmePath, Path.Combine(desktopBackupDir, readmeFileName), true);
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        savedIn = backupDir;
+                        AddLog("[WARN] No se pudieron copiar los respaldos a " + desktopBackupDir + ": " + ex.Message);
+                    }
 
-                    AddLog("[OK] Respaldos portátiles creados en: " + backupDir + " y " + desktopBackupDir);
+                    AddLog("[OK] Respaldos portátiles creados en: " + savedIn);
                     StatusMessage = "Portable backups exported to \\Backups and Desktop\\Backups.";
                     SuccessBannerText = isEs
                         ? "Respaldos portátiles guardados en Escritorio\\Backups"
@@ -376,7 +381,7 @@ namespace RecoilOptimizer.ViewModels
                 var rowsSource = applied.Any() ? applied : all.Where(x => x.IsEnabled).ToList();
                 foreach (var t in rowsSource)
                 {
-                    sb.AppendLine($"    <tr><td>{System.Net.WebUtility.HtmlEncode(t.Category)}</td><td><strong>{System.Net.WebUtility.HtmlEncode(t.Name)}</strong><br><span style=\"color:#64748B; font-size:11px;\">{System.Net.WebUtility.HtmlEncode(t.Description)}</span></td><td>{System.Net.WebUtility.HtmlEncode(t.HardwareBadge)}</td><td>{System.Net.WebUtility.HtmlEncode(t.RiskLevel)}</td><td class=\"green\">Aplicado</td></tr>");
+                    sb.AppendLine($"    <tr><td>{System.Net.WebUtility.HtmlEncode(t.Category)}</td><td><strong>{System.Net.WebUtility.HtmlEncode(t.Name)}</strong><br><span style=\"color:#64748B; font-size:11px;\">{System.Net.WebUtility.HtmlEncode(t.Description)}</span></td><td>{System.Net.WebUtility.HtmlEncode(t.HardwareBadge)}</td><td>{System.Net.WebUtility.HtmlEncode(t.RiskLevel)}</td><td class=\"{(t.IsApplied ? "green" : "orange")}\">{(t.IsApplied ? "Aplicado" : "Pendiente")}</td></tr>");
                 }
 
                 sb.AppendLine("    </tbody>");
@@ -453,7 +458,7 @@ namespace RecoilOptimizer.ViewModels
                 var rowsSource = applied.Any() ? applied : all.Where(x => x.IsEnabled).ToList();
                 foreach (var t in rowsSource)
                 {
-                    sb.AppendLine($"| {t.Category} | {t.Name} | {t.HardwareBadge} | {t.RiskLevel} | Applied |");
+                    sb.AppendLine($"| {t.Category} | {t.Name} | {t.HardwareBadge} | {t.RiskLevel} | {(t.IsApplied ? "Applied" : "Pending")} |");
                 }
                 sb.AppendLine();
 

@@ -86,6 +86,7 @@ public partial class MainViewModel : ObservableObject
                 string fileName = isEsLocale ? "LEEME_REVERSION.txt" : "README_REVERT.txt";
                 File.WriteAllText(leemePath, leemeContent);
 
+                string savedIn = $"{backupsDir} y Escritorio";
                 try
                 {
                     if (desktopBackupsDir != backupsDir && File.Exists(regPath))
@@ -97,11 +98,18 @@ public partial class MainViewModel : ObservableObject
                         File.Copy(leemePath, Path.Combine(desktopBackupsDir, fileName), true);
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    savedIn = backupsDir;
+                    AddLog($"[WARN] No se pudieron copiar los respaldos a {desktopBackupsDir}: {ex.Message}");
+                }
 
-                AddLog($"[OK] Respaldos y script de reversión generados en: {backupsDir} y Escritorio");
+                AddLog($"[OK] Respaldos y script de reversión generados en: {savedIn}");
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                AddLog($"[WARN] No se pudieron generar los respaldos de reversión: {ex.Message}");
+            }
         }
 
         foreach (var t in toApply)

@@ -199,6 +199,13 @@ namespace RecoilOptimizer.ViewModels
                 tweak.IsEnabled = tweak.IsCompatible;
             }
 
+            int refreshRate = DisplayRefreshRateHz > 0 ? DisplayRefreshRateHz : _systemUtilities.GetPrimaryDisplayRefreshRate();
+            if (refreshRate <= 0)
+            {
+                refreshRate = 60;
+            }
+            DisplayRefreshRateHz = refreshRate;
+
             foreach (var tweak in GamingTweaks)
             {
                 if (tweak.EnglishName.Contains("Multi-Plane Overlay", StringComparison.OrdinalIgnoreCase)
@@ -226,13 +233,6 @@ namespace RecoilOptimizer.ViewModels
                     tweak.IsEnabled = tweak.IsCompatible;
                 }
             }
-
-            int refreshRate = DisplayRefreshRateHz > 0 ? DisplayRefreshRateHz : _systemUtilities.GetPrimaryDisplayRefreshRate();
-            if (refreshRate <= 0)
-            {
-                refreshRate = 60;
-            }
-            DisplayRefreshRateHz = refreshRate;
 
             foreach (var tweak in EnergyTweaks)
             {

@@ -257,6 +257,7 @@ public partial class MainViewModel
                 _dpcHistoryQueue.Clear();
                 _latencyDiagnosticService.ResetPeak();
                 PeakDpcLatencyMicroseconds = 0;
+                DpcSparklinePoints = string.Empty;
                 return;
             }
 
