@@ -269,30 +269,30 @@ namespace RecoilOptimizer.Services
                             bool canUpdateFlag = (errorCode != 0 && errorCode != 22) || isVgaBasic;
 
                             string itemStatus = "Al Día";
-                            string idBadge = "✓ AL DÍA";
-                            string sColor = "#10B981";
-                            string pDesc = string.Empty;
+                            string statusBadge = "✓ AL DÍA";
+                            string statusColor = "#10B981";
+                            string problemDescription = string.Empty;
 
                             if (isDisabled)
                             {
                                 itemStatus = "Controlador Desactivado";
-                                idBadge = "⛔ DESACTIVADO";
-                                sColor = "#F59E0B";
-                                pDesc = isServiceDisabled ? $"Servicio de controlador '{serviceName}' desactivado en Registro (Start=4). Frecuente en Windows optimizado." : GetProblemDescription(errorCode != 0 ? errorCode : 22);
+                                statusBadge = "⛔ DESACTIVADO";
+                                statusColor = "#F59E0B";
+                                problemDescription = isServiceDisabled ? $"Servicio de controlador '{serviceName}' desactivado en Registro (Start=4). Frecuente en Windows optimizado." : GetProblemDescription(errorCode != 0 ? errorCode : 22);
                             }
                             else if (errorCode != 0)
                             {
                                 itemStatus = "Falta Controlador";
-                                idBadge = "⚠️ FALTA DRIVER";
-                                sColor = "#EF4444";
-                                pDesc = GetProblemDescription(errorCode);
+                                statusBadge = "⚠️ FALTA DRIVER";
+                                statusColor = "#EF4444";
+                                problemDescription = GetProblemDescription(errorCode);
                             }
                             else if (isVgaBasic)
                             {
                                 itemStatus = "Driver VGA Básico (Sin Aceleración)";
-                                idBadge = "⚠️ DRIVER VGA BÁSICO";
-                                sColor = "#F59E0B";
-                                pDesc = "Utilizando controlador gráfico básico de emergencia sin aceleración DirectX/WDDM.";
+                                statusBadge = "⚠️ DRIVER VGA BÁSICO";
+                                statusColor = "#F59E0B";
+                                problemDescription = "Utilizando controlador gráfico básico de emergencia sin aceleración DirectX/WDDM.";
                             }
 
                             bool isSignatureVerified = !canUpdateFlag && !isDisabled && !string.IsNullOrEmpty(appliedVer) && appliedVer != "N/A";
@@ -312,10 +312,10 @@ namespace RecoilOptimizer.Services
                                 CanEnable = isDisabled,
                                 DeviceInstanceId = instanceId,
                                 ServiceName = serviceName,
-                                ProblemDescription = pDesc,
+                                ProblemDescription = problemDescription,
                                 Status = itemStatus,
-                                StatusBadge = idBadge,
-                                StatusColor = sColor,
+                                StatusBadge = statusBadge,
+                                StatusColor = statusColor,
                                 CanUpdate = canUpdateFlag || isDisabled,
                                 IsSignatureVerified = isSignatureVerified,
                                 SignatureStatus = signatureStatus
@@ -768,7 +768,7 @@ namespace RecoilOptimizer.Services
                     reportProgress(6.0, "6% - Conectando con servidor seguro de distribución de paquetes...", 34.0, 0, 50_000_000);
 
                     var osReport = WindowsVersionGuard.AuditCurrentEnvironment();
-                    bool installedViaWua = false;
+                    bool driverInstalled = false;
 
                     // 1. Búsqueda LOCAL de compatibilidad (Hardware ID matching en el disco local)
                     if (_processRunner is SystemProcessRunner && !RecoilOptimizer.Security.TestEnvironmentDetector.IsTestEnvironment)
@@ -785,14 +785,14 @@ namespace RecoilOptimizer.Services
 
                             if (addRes.ExitCode == 0 || addRes.ExitCode == 259 || addRes.ExitCode == 3010)
                             {
-                                installedViaWua = true;
+                                driverInstalled = true;
                                 TriggerNativePnpRescan();
                                 Report($"[AutoDriver OK] Controlador instalado con éxito desde {localInf}.");
                             }
                         }
 
                         // 2. Si no se localizó localmente, busca en el Catálogo Oficial de Microsoft (descarga en línea real y segura)
-                        if (!installedViaWua && !string.IsNullOrEmpty(device.HardwareId))
+                        if (!driverInstalled && !string.IsNullOrEmpty(device.HardwareId))
                         {
                             try
                             {
@@ -875,7 +875,7 @@ namespace RecoilOptimizer.Services
 
                                         if (instRes.ExitCode == 0 || instRes.ExitCode == 259 || instRes.ExitCode == 3010)
                                         {
-                                            installedViaWua = true;
+                                            driverInstalled = true;
                                             TriggerNativePnpRescan();
                                             Report($"[AutoDriver OK] Controlador instalado con éxito desde Microsoft Update Catalog ({Path.GetFileName(infFile)}).");
                                         }
@@ -897,7 +897,7 @@ namespace RecoilOptimizer.Services
                         }
 
                         // 3. Si todavía no se instaló WUA y existe referencia interna local (.INF específico solicitado)
-                        if (!installedViaWua && !string.IsNullOrEmpty(device.DriverInfFile))
+                        if (!driverInstalled && !string.IsNullOrEmpty(device.DriverInfFile))
                         {
                             string fullInfPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "INF", device.DriverInfFile);
                             if (File.Exists(fullInfPath))
@@ -908,14 +908,14 @@ namespace RecoilOptimizer.Services
 
                                 if (instRes.ExitCode == 0 || instRes.ExitCode == 259 || instRes.ExitCode == 3010)
                                 {
-                                    installedViaWua = true;
+                                    driverInstalled = true;
                                     TriggerNativePnpRescan();
                                 }
                             }
                         }
 
                         // 4. Paso 4 Fallback: Windows Update Agent COM nativo local
-                        if (!installedViaWua)
+                        if (!driverInstalled)
                         {
                             await Task.Run(() =>
                             {
@@ -973,7 +973,7 @@ namespace RecoilOptimizer.Services
                                                     installResultObj = installer.Install();
                                                     dynamic installRes = installResultObj!;
 
-                                                    installedViaWua = installRes.ResultCode == 2;
+                                                    driverInstalled = installRes.ResultCode == 2;
                                                 }
                                             }
                                         }
@@ -1012,7 +1012,7 @@ namespace RecoilOptimizer.Services
                     // FAILSAFE CRÍTICO Y OBLIGATORIO:
                     // Si en un sistema real no se encontró el paquete WHQL de este controlador en ningún sitio,
                     // NO debemos reportar "100% - Instalado". Abortamos de manera limpia informando el error real.
-                    if (_processRunner is SystemProcessRunner && !RecoilOptimizer.Security.TestEnvironmentDetector.IsTestEnvironment && !installedViaWua)
+                    if (_processRunner is SystemProcessRunner && !RecoilOptimizer.Security.TestEnvironmentDetector.IsTestEnvironment && !driverInstalled)
                     {
                         Report($"[AutoDriver] No se encontró paquete instalador compatible para {device.DeviceName} ({device.HardwareId}).");
                         device.IsUpdating = false;
