@@ -556,8 +556,7 @@ namespace RecoilOptimizer.Services
             if (string.IsNullOrWhiteSpace(hardwareId)) return null;
             try
             {
-                string searchQuery = hardwareId;
-                string url = $"https://www.catalog.update.microsoft.com/Search.aspx?q={Uri.EscapeDataString(searchQuery)}";
+                string url = $"https://www.catalog.update.microsoft.com/Search.aspx?q={Uri.EscapeDataString(hardwareId)}";
 
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 req.Headers.UserAgent.ParseAdd("Mozilla/5.0 (Windows NT 10.0; Win64; x64)");
@@ -635,7 +634,6 @@ namespace RecoilOptimizer.Services
         {
             return await Task.Run(async () =>
             {
-                var osReport = WindowsVersionGuard.AuditCurrentEnvironment();
                 Report("Consultando catálogo oficial de controladores WHQL de Microsoft...");
 
                 foreach (var dev in devices)
@@ -1154,8 +1152,7 @@ namespace RecoilOptimizer.Services
                         return false;
                     }
 
-                    string safeInfFileName = device.DriverInfFile;
-                    string args = $"{safeInfFileName} \"{backupDir}\"";
+                    string args = $"{device.DriverInfFile} \"{backupDir}\"";
 
                     using var timeoutCts = new CancellationTokenSource(30000);
                     var res = await _processRunner.RunAsync("pnputil", $"/export-driver {args}", 30000, timeoutCts.Token);
