@@ -244,7 +244,7 @@ namespace RecoilOptimizer.Services.Verification
         {
             var results = new List<MatrixScenarioResult>();
 
-            var osTemplates = new[]
+            var osTemplates = new (string Name, string Edition, int Build, bool IsWindows11)[]
             {
                 ("Microsoft Windows 7 Ultimate SP1", "Ultimate", 7601, false),
                 ("Microsoft Windows 7 Professional SP1 (x86)", "Professional", 7601, false),
@@ -257,7 +257,7 @@ namespace RecoilOptimizer.Services.Verification
                 ("Microsoft Windows 11 IoT Enterprise LTSC 24H2", "IoTEnterpriseS (LTSC)", 26200, true)
             };
 
-            var hardwareTemplates = new[]
+            var hardwareTemplates = new (string Description, string Cpu, string Gpu, string Ram, string Storage, bool IsLaptop, int RefreshRateHz)[]
             {
                 ("Intel N100 + UHD Graphics + 8GB + NVMe (Desktop)", "Intel(R) N100", "Intel(R) UHD Graphics", "8 GB", "NVMe SSD", false, 60),
                 ("Intel Core i9-14900K (Híbrido) + RTX 4090 + 32GB + NVMe + 240Hz", "Intel(R) Core(TM) i9-14900K", "NVIDIA GeForce RTX 4090", "32 GB", "NVMe SSD", false, 240),
@@ -292,15 +292,15 @@ namespace RecoilOptimizer.Services.Verification
                     foreach (var prof in profiles)
                     {
                         // Configurar Virtual Environment dinámico
-                        viewModel.OperatingSystemName = os.Item1;
-                        viewModel.WindowsBuildNumber = os.Item3;
-                        viewModel.IsWindows11 = os.Item4;
-                        viewModel.CpuModel = hw.Item2;
-                        viewModel.GpuModel = hw.Item3;
-                        viewModel.DetectedRam = hw.Item4;
-                        viewModel.StorageDriveType = hw.Item5;
-                        viewModel.IsLaptop = hw.Item6;
-                        viewModel.DisplayRefreshRateHz = hw.Item7;
+                        viewModel.OperatingSystemName = os.Name;
+                        viewModel.WindowsBuildNumber = os.Build;
+                        viewModel.IsWindows11 = os.IsWindows11;
+                        viewModel.CpuModel = hw.Cpu;
+                        viewModel.GpuModel = hw.Gpu;
+                        viewModel.DetectedRam = hw.Ram;
+                        viewModel.StorageDriveType = hw.Storage;
+                        viewModel.IsLaptop = hw.IsLaptop;
+                        viewModel.DisplayRefreshRateHz = hw.RefreshRateHz;
                         viewModel.IsBitLockerActive = false;
 
                         viewModel.EvaluateHardwareCompatibility();
@@ -324,8 +324,8 @@ namespace RecoilOptimizer.Services.Verification
                         }
 
                         // Regla B: Filtro OS Estricto
-                        bool isW7 = os.Item3 < 9200;
-                        bool isW11 = os.Item4;
+                        bool isW7 = os.Build < 9200;
+                        bool isW11 = os.IsWindows11;
 
                         foreach (var t in allTweaks.Where(t => t.IsEnabled))
                         {
@@ -350,7 +350,7 @@ namespace RecoilOptimizer.Services.Verification
                             {
                                 if (t.SupportedOs == SupportedOsFlags.Windows7_Only || t.EnglishName.StartsWith("Win7:", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    violations.Add($"[Fuga Win7-Only] '{t.EnglishName}' se activó fuera de Windows 7 ({os.Item1}).");
+                                    violations.Add($"[Fuga Win7-Only] '{t.EnglishName}' se activó fuera de Windows 7 ({os.Name}).");
                                 }
                             }
                             if (!isW11)
@@ -359,30 +359,30 @@ namespace RecoilOptimizer.Services.Verification
                                     t.EnglishName.Contains("Copilot", StringComparison.OrdinalIgnoreCase) ||
                                     t.EnglishName.Contains("VBS", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    violations.Add($"[Fuga Win11-Only] '{t.EnglishName}' se activó fuera de Windows 11 ({os.Item1}).");
+                                    violations.Add($"[Fuga Win11-Only] '{t.EnglishName}' se activó fuera de Windows 11 ({os.Name}).");
                                 }
                             }
                         }
 
                         // Regla C: Fabricantes de CPU
-                        bool isAmd = hw.Item2.Contains("AMD", StringComparison.OrdinalIgnoreCase);
+                        bool isAmd = hw.Cpu.Contains("AMD", StringComparison.OrdinalIgnoreCase);
                         if (!isAmd)
                         {
                             if (viewModel.AmdCpuTweaks.Any(t => t.IsEnabled))
                             {
-                                violations.Add($"[Fuga CPU AMD] Tweaks de AMD activados en CPU Intel ({hw.Item2}).");
+                                violations.Add($"[Fuga CPU AMD] Tweaks de AMD activados en CPU Intel ({hw.Cpu}).");
                             }
                         }
                         if (isAmd)
                         {
                             if (viewModel.IntelCpuTweaks.Any(t => t.IsEnabled))
                             {
-                                violations.Add($"[Fuga CPU Intel] Tweaks de Intel activados en CPU AMD ({hw.Item2}).");
+                                violations.Add($"[Fuga CPU Intel] Tweaks de Intel activados en CPU AMD ({hw.Cpu}).");
                             }
                         }
 
                         // Regla D: HDD
-                        bool isHdd = hw.Item5.Contains("HDD", StringComparison.OrdinalIgnoreCase);
+                        bool isHdd = hw.Storage.Contains("HDD", StringComparison.OrdinalIgnoreCase);
                         if (isHdd)
                         {
                             if (allTweaks.Any(t => t.IsEnabled && (t.EnglishName.Contains("SysMain", StringComparison.OrdinalIgnoreCase) || t.EnglishName.Contains("Superfetch", StringComparison.OrdinalIgnoreCase))))
@@ -392,7 +392,7 @@ namespace RecoilOptimizer.Services.Verification
                         }
 
                         // Regla E: Laptop
-                        bool isLaptopChassis = hw.Item6;
+                        bool isLaptopChassis = hw.IsLaptop;
                         if (isLaptopChassis)
                         {
                             if (allTweaks.Any(t => t.IsEnabled && (t.EnglishName.Contains("Hibernation", StringComparison.OrdinalIgnoreCase) || t.EnglishName.Contains("PCIe ASPM", StringComparison.OrdinalIgnoreCase) || t.EnglishName.Contains("RekOS", StringComparison.OrdinalIgnoreCase))))
@@ -420,19 +420,19 @@ namespace RecoilOptimizer.Services.Verification
                         // Regla G: SmartTune debe activar exactamente un perfil de RAM
                         if (prof == "SmartTune")
                         {
-                            var ramPro = viewModel.RamTweaks.Count(t => t.IsEnabled && t.EnglishName.EndsWith("Profile", StringComparison.OrdinalIgnoreCase));
-                            if (ramPro != 1)
+                            var ramProfileCount = viewModel.RamTweaks.Count(t => t.IsEnabled && t.EnglishName.EndsWith("Profile", StringComparison.OrdinalIgnoreCase));
+                            if (ramProfileCount != 1)
                             {
-                                violations.Add($"[Error Perfil RAM] SmartTune activó {ramPro} perfiles de RAM simultáneamente para {hw.Item4}.");
+                                violations.Add($"[Error Perfil RAM] SmartTune activó {ramProfileCount} perfiles de RAM simultáneamente para {hw.Ram}.");
                             }
                         }
 
                         results.Add(new MatrixScenarioResult
                         {
-                            OsName = os.Item1,
-                            Edition = os.Item2,
-                            BuildNumber = os.Item3,
-                            HardwareDescription = hw.Item1,
+                            OsName = os.Name,
+                            Edition = os.Edition,
+                            BuildNumber = os.Build,
+                            HardwareDescription = hw.Description,
                             ProfileName = prof,
                             EnabledCount = allTweaks.Count(t => t.IsEnabled),
                             CompatibleCount = allTweaks.Count(t => t.IsCompatible),
