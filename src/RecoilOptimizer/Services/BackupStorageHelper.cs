@@ -95,10 +95,10 @@ public static class BackupStorageHelper
         // Fallback to the local user data folder
         try
         {
-            string documents = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            if (!string.IsNullOrEmpty(documents))
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            if (!string.IsNullOrEmpty(localAppData))
             {
-                string safePath = Path.Combine(documents, "RecoilOptimizer", "Backups");
+                string safePath = Path.Combine(localAppData, "RecoilOptimizer", "Backups");
                 Directory.CreateDirectory(safePath);
                 return safePath;
             }
