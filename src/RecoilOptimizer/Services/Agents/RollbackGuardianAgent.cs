@@ -12,8 +12,8 @@ namespace RecoilOptimizer.Services.Agents;
 
 /// <summary>
 /// RollbackGuardian - Pre-Flight Registry Safety Network & 1-Click Undo.
-/// Автономно создает временные .reg-снимки реестра (Export) перед каждым применением настроек,
-/// позволяя мгновенно откатить любые изменения до состояния Windows до оптимизации (1-Click Rollback).
+/// Exports .reg snapshots of the affected registry values before every application of settings,
+/// so that any change can be rolled back at once to the Windows state before optimization (1-Click Rollback).
 /// </summary>
 public sealed class RollbackGuardianAgent
 {
