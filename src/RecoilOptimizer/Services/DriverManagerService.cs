@@ -912,7 +912,7 @@ namespace RecoilOptimizer.Services
                             }
                         }
 
-                        // 4. Paso 4 Fallback: Windows Update Agent COM nativo local
+                        // 4. Fallback: Windows Update Agent COM nativo local
                         if (!driverInstalled)
                         {
                             await Task.Run(() =>
