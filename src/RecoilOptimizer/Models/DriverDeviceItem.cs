@@ -6,7 +6,7 @@ namespace RecoilOptimizer.Models;
 
 public partial class DriverDeviceItem : ObservableObject
 {
-    // [MODULAR VISIBILITY] Visibility flags for missing drivers
+    // Visibility flags for missing drivers
     [ObservableProperty]
     private bool _isMissingDriver;
 
@@ -161,7 +161,7 @@ public partial class DriverDeviceItem : ObservableObject
     // Derived element for painting the dedicated graphics card category.
     public bool IsGpuDevice => DeviceCategory.Equals("GPU", StringComparison.OrdinalIgnoreCase);
 
-    // APP-SWITCH-CONTROLLER: Clean install is exclusive to GPUs
+    // Clean install is exclusive to GPUs
     public bool IsDedicatedGpu => IsGpuDevice && (
         HardwareId.Contains("VEN_10DE", StringComparison.OrdinalIgnoreCase) || 
         HardwareId.Contains("VEN_1002", StringComparison.OrdinalIgnoreCase) ||
@@ -172,7 +172,7 @@ public partial class DriverDeviceItem : ObservableObject
 
     public bool CanCleanInstall => IsDedicatedGpu;
     
-    // APP-SWITCH-CONTROLLER: Update only for non-disabled drivers
+    // Update only for non-disabled drivers
     public bool CanUpdateOnly => CanUpdate && !IsDisabled;
 
     // Cached thread-safe brush factory, keyed by hex colour.
