@@ -455,7 +455,7 @@ namespace RecoilOptimizer.ViewModels
                     {
                         "Cyber HUD" => new Uri("pack://application:,,,/RecoilOptimizer;component/Themes/CyberneticObsidianTheme.xaml", UriKind.Absolute),
                         "Graphite" => new Uri("pack://application:,,,/RecoilOptimizer;component/Themes/GraphiteTheme.xaml", UriKind.Absolute),
-                        _ => new Uri("pack://application:,,,/RecoilOptimizer;component/Themes/AntigravityTheme.xaml", UriKind.Absolute),
+                        _ => new Uri("pack://application:,,,/RecoilOptimizer;component/Themes/StudioDarkTheme.xaml", UriKind.Absolute),
                     };
 
                     var newTheme = new ResourceDictionary { Source = themeUri };
@@ -463,7 +463,7 @@ namespace RecoilOptimizer.ViewModels
                     {
                         var dictionaries = Application.Current.Resources.MergedDictionaries;
                         var existingThemeDict = dictionaries.FirstOrDefault(d => d.Source != null &&
-                            (d.Source.OriginalString.Contains("AntigravityTheme", StringComparison.OrdinalIgnoreCase) ||
+                            (d.Source.OriginalString.Contains("StudioDarkTheme", StringComparison.OrdinalIgnoreCase) ||
                              d.Source.OriginalString.Contains("CyberneticObsidianTheme", StringComparison.OrdinalIgnoreCase) ||
                              d.Source.OriginalString.Contains("GraphiteTheme", StringComparison.OrdinalIgnoreCase)));
 
