@@ -16,7 +16,7 @@ namespace RecoilOptimizer.ViewModels;
 
 public partial class MainViewModel
 {
-    // ── Injected services (assigned by the constructor in MainViewModel.2.cs) ──
+    // ── Injected services (assigned by the constructor in MainViewModel.PropertiesAndConstructor.cs) ──
     private readonly IRegistryService _registryService;
     private readonly IProcessRunner _processRunner;
     private readonly IServiceManager _serviceManager;
@@ -284,7 +284,7 @@ public partial class MainViewModel
             (offset + i) * step, SparklineHeight - Math.Min(v, scale) / scale * (SparklineHeight - 4))));
     }
 
-    // ── Logic bodies of the MainViewModel.12.cs command wrappers ──
+    // ── Logic bodies of the MainViewModel.ChangeHandlersAndCommands.cs command wrappers ──
     private async Task RunDpcBenchmarkLogicAsync()
     {
         if (IsDpcBenchmarking) return;
