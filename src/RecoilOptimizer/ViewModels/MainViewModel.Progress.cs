@@ -24,6 +24,9 @@ namespace RecoilOptimizer.ViewModels
 {
     public partial class MainViewModel : ObservableObject, IDisposable
     {
+        [ObservableProperty]
+        private double _progressValue;
+
         private void AdvanceProgress()
         {
             this.ProgressValue++;
