@@ -282,11 +282,11 @@ namespace RecoilOptimizer.ViewModels
                 string mdPath = Path.Combine(reportsDir, "RECOIL_DIAGNOSTICS.md");
                 string jsonPath = Path.Combine(reportsDir, "RECOIL_DIAGNOSTICS.json");
 
-                bool ok1 = await Task.Run(() => GenerateTechnicalReportHtml(htmlPath));
-                bool ok2 = await Task.Run(() => GenerateTechnicalReportMarkdown(mdPath));
+                bool okHtml = await Task.Run(() => GenerateTechnicalReportHtml(htmlPath));
+                bool okMarkdown = await Task.Run(() => GenerateTechnicalReportMarkdown(mdPath));
                 bool okJson = await Task.Run(() => GenerateTechnicalReportJson(jsonPath));
 
-                if (ok1 && ok2 && okJson)
+                if (okHtml && okMarkdown && okJson)
                 {
                     AddLog("[OK] Informes técnicos generados exitosamente en " + reportsDir + " (HTML, Markdown y JSON)");
                     StatusMessage = "Technical reports exported to \\Backups.";
@@ -314,7 +314,7 @@ namespace RecoilOptimizer.ViewModels
             {
                 var all = GetAllTweaks().ToList();
                 var applied = all.Where(t => t.IsApplied && t.IsCompatible).ToList();
-                int totalCount = applied.Count;
+                int appliedCount = applied.Count;
                 int catalogCount = all.Count;
                 int compatibleCount = all.Count(t => t.IsCompatible);
 
@@ -356,7 +356,7 @@ namespace RecoilOptimizer.ViewModels
                 sb.AppendLine("      <div class=\"title\">⚡ RECOIL OPTIMIZER</div>");
                 sb.AppendLine($"      <div class=\"meta\">Informe Técnico de Optimización • {DateTime.Now:yyyy-MM-dd HH:mm:ss} • Arquitectura Zero-Footprint</div>");
                 sb.AppendLine("    </div>");
-                sb.AppendLine($"    <div class=\"badge\">{totalCount} / {compatibleCount} COMPATIBLES ACTIVAS ({catalogCount} TOTALES)</div>");
+                sb.AppendLine($"    <div class=\"badge\">{appliedCount} / {compatibleCount} COMPATIBLES ACTIVAS ({catalogCount} TOTALES)</div>");
                 sb.AppendLine("  </div>");
 
                 sb.AppendLine("  <div class=\"grid\">");
@@ -418,7 +418,7 @@ namespace RecoilOptimizer.ViewModels
             {
                 var all = GetAllTweaks().ToList();
                 var applied = all.Where(t => t.IsApplied && t.IsCompatible).ToList();
-                int totalCount = applied.Count;
+                int appliedCount = applied.Count;
                 int catalogCount = all.Count;
                 int compatibleCount = all.Count(t => t.IsCompatible);
 
@@ -427,7 +427,7 @@ namespace RecoilOptimizer.ViewModels
                 sb.AppendLine();
                 sb.AppendLine($"**Generated:** {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC  ");
                 sb.AppendLine($"**Architecture:** Zero-Footprint In-Memory / Registry Native  ");
-                sb.AppendLine($"**Status:** {totalCount} / {compatibleCount} Compatible Optimizations Active ({catalogCount} total in catalog)  ");
+                sb.AppendLine($"**Status:** {appliedCount} / {compatibleCount} Compatible Optimizations Active ({catalogCount} total in catalog)  ");
                 sb.AppendLine();
 
                 sb.AppendLine("## 🖥\uFE0F System Hardware & Environment");

@@ -92,9 +92,9 @@ public partial class MainViewModel : ObservableObject
                     if (desktopBackupsDir != backupsDir && File.Exists(regPath))
                     {
                         File.Copy(regPath, Path.Combine(desktopBackupsDir, "RECOIL_REVERT_ORIGINAL.reg"), true);
-                        string desktopCmd = Path.Combine(backupsDir, "RECOIL_REVERT_COMMANDS.cmd");
-                        if (File.Exists(desktopCmd))
-                            File.Copy(desktopCmd, Path.Combine(desktopBackupsDir, "RECOIL_REVERT_COMMANDS.cmd"), true);
+                        string cmdPath = Path.Combine(backupsDir, "RECOIL_REVERT_COMMANDS.cmd");
+                        if (File.Exists(cmdPath))
+                            File.Copy(cmdPath, Path.Combine(desktopBackupsDir, "RECOIL_REVERT_COMMANDS.cmd"), true);
                         File.Copy(leemePath, Path.Combine(desktopBackupsDir, fileName), true);
                     }
                 }

@@ -199,13 +199,13 @@ namespace RecoilOptimizer.ViewModels
 						var pps = _registryService.ReadValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", "PagedPoolSize");
 						var ilim = _registryService.ReadValue(RegistryHive.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", "IoPageLockLimit");
 
-						bool match1 = lsc != null && lsc.ToString() == (targetTierGb == 32 ? "1" : "0");
-						bool match2 = sp != null && sp.ToString() == "0";
-						bool match3 = sr != null && (sr.ToString() == (targetTierGb == 8 ? "10" : "20") || sr.ToString() == "0");
-						bool match4 = pps != null && pps.ToString() == (targetTierGb == 16 ? (-1).ToString() : "0");
-						bool match5 = ilim != null && ilim.ToString() == (targetTierGb >= 64 ? "983040" : "0");
+						bool lscMatch = lsc != null && lsc.ToString() == (targetTierGb == 32 ? "1" : "0");
+						bool spMatch = sp != null && sp.ToString() == "0";
+						bool srMatch = sr != null && (sr.ToString() == (targetTierGb == 8 ? "10" : "20") || sr.ToString() == "0");
+						bool ppsMatch = pps != null && pps.ToString() == (targetTierGb == 16 ? (-1).ToString() : "0");
+						bool ilimMatch = ilim != null && ilim.ToString() == (targetTierGb >= 64 ? "983040" : "0");
 
-						bool baseMatch = match1 && match2 && match3 && match4 && match5;
+						bool baseMatch = lscMatch && spMatch && srMatch && ppsMatch && ilimMatch;
 
 						var activeProfileRaw = _registryService.ReadValue(RegistryHive.LocalMachine, @"SOFTWARE\RecoilOptimizer\RAM", "ActiveProfile");
 						bool profileMatch = activeProfileRaw != null && activeProfileRaw.ToString() == targetTierGb.ToString();

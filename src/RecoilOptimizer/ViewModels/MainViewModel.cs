@@ -253,9 +253,9 @@ namespace RecoilOptimizer.ViewModels
                 var (successCount, failureCount) = await _bloatwareManagerService.UninstallBatchAsync(selected);
                 DispatchIfNecessary(() =>
                 {
-                    foreach (var att in selected.Where(a => !a.IsInstalled).ToList())
+                    foreach (var app in selected.Where(a => !a.IsInstalled).ToList())
                     {
-                        DetectedBloatwareApps.Remove(att);
+                        DetectedBloatwareApps.Remove(app);
                     }
                     DetectedBloatwareCount = DetectedBloatwareApps.Count;
                     UpdateSelectedBloatwareCount();
