@@ -53,7 +53,6 @@ namespace RecoilOptimizer.ViewModels
                 StatusMessage = isEs ? "Aplicando optimizaciones..." : "Applying tweaks...";
                 AddLog(isEs ? "[INFO] Iniciando optimización..." : "[INFO] Starting optimization...");
 
-                var all = GetAllTweaks().ToList();
                 try
                 {
                     await Task.Run(async () =>

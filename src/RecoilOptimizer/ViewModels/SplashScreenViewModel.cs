@@ -137,8 +137,7 @@ namespace RecoilOptimizer.ViewModels
             var cpuModel = await Task.Run(() => _systemUtilities.GetCpuModel());
             result.CpuModel = string.IsNullOrWhiteSpace(cpuModel) ? "Procesador de Alto Rendimiento" : cpuModel;
             
-            string topoRecomendation = _topologyAgent.GetTopologyRecommendation(result.CpuModel);
-            result.CpuTopology = topoRecomendation;
+            result.CpuTopology = _topologyAgent.GetTopologyRecommendation(result.CpuModel);
             
             bool isHybrid = _topologyAgent.DetectArchitecture(result.CpuModel) == HardwareTopologyAgent.CpuArchitectureType.IntelHybridArchitecture;
             CpuValue = isHybrid ? result.CpuModel + " (P-Core Lock Listo)" : result.CpuModel;
