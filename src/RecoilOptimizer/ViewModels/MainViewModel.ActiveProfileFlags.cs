@@ -10,41 +10,11 @@ namespace RecoilOptimizer.ViewModels
 {
     public partial class MainViewModel : ObservableObject, IDisposable
     {
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
-
         [ObservableProperty]
         private bool _isOfficeProfileActive = false;
 
         [ObservableProperty]
         private bool _isBalancedProfileActive = true;
-
-
-
-
-
-
-
-
-
 
     }
 }

@@ -20,23 +20,6 @@ namespace RecoilOptimizer.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-    // Standard Presets
-
-
-
-
-
-
-
-
-
-    // Tweaks Counters
-
-
-
-
-
-
     // ---- Search Query ----
 
     /// <summary>

@@ -10,9 +10,5 @@ namespace RecoilOptimizer.ViewModels
         [ObservableProperty]
         private bool _isLaptop;
 
-
-
-
-
     }
 }

@@ -81,25 +81,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    // ── PLATFORM TELEMETRY */
-
-
-
     // ── DNS ENGINE STATE */
     [ObservableProperty]
     private bool _isDnsBenchmarking = false;
-
-
-
 
     [ObservableProperty]
     private bool _isFastestDnsApplied = false;
 
     // ── DPC LATENCY BENCHMARK STATE */
-
-
-
-
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(BaselineDpcLatencyDisplay))]
@@ -109,19 +98,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [NotifyPropertyChangedFor(nameof(CurrentBenchmarkLatencyDisplay))]
     private double _currentBenchmarkLatencyMicroseconds = 0.0;
 
-
     [ObservableProperty]
     private bool _isDpcBenchmarking = false;
-
-
-
-
-
-
-
-
-
-
-
 
 }

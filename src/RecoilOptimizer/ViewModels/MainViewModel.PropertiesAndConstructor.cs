@@ -30,8 +30,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _timerJitterRating = "Jitter < 5 µs (Excelente)";
 
-
-
     [ObservableProperty]
     private string _fastestDnsName = "Cloudflare Gaming DNS";
 
@@ -473,8 +471,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private string _bloatwarePackagePrefix = "PAQUETE: ";
 
-
-
     [ObservableProperty]
     private string _subTabTelemetry = "Telemetry";
 
@@ -529,7 +525,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private string _tab1CategoryDesc = "Afinidad de núcleos CPU, enrutamiento de interrupciones MSI y políticas de hilos.";
-
 
     [ObservableProperty]
     private string _tab2CategoryModule = "MÓDULO / ARQUITECTURA DE RAM";
@@ -734,8 +729,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private int _shellTweaksCount = 16;
-
-
 
     [ObservableProperty]
     private string _searchQuery = string.Empty;

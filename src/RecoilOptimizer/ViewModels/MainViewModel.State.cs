@@ -9,23 +9,17 @@ namespace RecoilOptimizer.ViewModels;
 
 public partial class MainViewModel : ObservableObject, IDisposable
 {
-
-
     [ObservableProperty]
     private bool _isScanningBloatware;
 
     [ObservableProperty]
     private bool _isUninstallingBloatware;
 
-
-
     [ObservableProperty]
     private int _detectedBloatwareCount;
 
     [ObservableProperty]
     private int _selectedBloatwareCount;
-
-
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(ApplySelectedCommand))]
@@ -46,7 +40,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private int _totalCompatibleCount;
 
-
     [ObservableProperty]
     private int _selectedTabIndex;
 
@@ -58,7 +51,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     private bool _showSuccessBanner;
-
 
     [ObservableProperty]
     private bool _showLogs;
@@ -75,16 +67,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private int _optimizationScore;
 
-
-
-
-
     [ObservableProperty]
     private bool _isCyberThemeEnabled;
 
     [ObservableProperty]
     private bool _isGraphiteThemeEnabled;
-
-
 
 }
