@@ -81,14 +81,14 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    // ── DNS ENGINE STATE */
+    // ── DNS ENGINE STATE ──
     [ObservableProperty]
     private bool _isDnsBenchmarking = false;
 
     [ObservableProperty]
     private bool _isFastestDnsApplied = false;
 
-    // ── DPC LATENCY BENCHMARK STATE */
+    // ── DPC LATENCY BENCHMARK STATE ──
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(BaselineDpcLatencyDisplay))]
